@@ -5,12 +5,8 @@ using System.Net.Http;
 using System.Text.Json;
 using evvoVik.Bridge;
 using evvoVik.Connectivity;
-using evvoVik.Localization;
 using evvoVik.Models;
-using evvoVik.OnlineOrders;
-using evvoVik.Printers;
 using evvoVik.Print;
-using evvoVik.Toast;
 using Velopack;
 
 namespace evvoVik.Data;

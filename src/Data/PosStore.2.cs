@@ -5,10 +5,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using evvoVik.Bridge;
-using evvoVik.Cash;
 using evvoVik.Connectivity;
 using evvoVik.Models;
-using evvoVik.Tables;
 
 namespace evvoVik.Data;
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using evvoVik.Bridge;
 using evvoVik.Connectivity;
 using evvoVik.Models;
-using evvoVik.Packaging;
 using evvoVik.Print;
 
 namespace evvoVik.Data;

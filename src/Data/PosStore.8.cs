@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Threading;
-using evvoVik.Billing;
 using evvoVik.Bridge;
 using evvoVik.Connectivity;
-using evvoVik.Localization;
 using evvoVik.Models;
 
 namespace evvoVik.Data;

@@ -254,9 +254,6 @@ public sealed partial class SqliteStore {
     return paid < total - 0.004m || computed < taxAmt - 0.02m ? computed : taxAmt;
   }
 
-  static decimal ReadMoney(SqliteDataReader reader, int index) =>
-    reader.IsDBNull(index) ? 0m : Convert.ToDecimal(reader.GetValue(index));
-
   /// <summary>
   /// A NULL tax_on counts as tax kept, so older rows without the flag still report tax. Only an
   /// explicit 0 drops tax.

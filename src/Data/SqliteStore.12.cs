@@ -17,7 +17,6 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using System.Net.Sockets;
-using evvoVik.Services;
 
 namespace evvoVik.Data;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using evvoVik.Bridge;
-using static evvoVik.Data.StoreParsing;
 
 namespace evvoVik.Data;
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using evvoVik.Bridge;
-using evvoVik.Menus;
 using Microsoft.Data.Sqlite;
 
 namespace evvoVik.Data;

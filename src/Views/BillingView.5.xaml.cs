@@ -5,10 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using evvoVik.Config;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Services;
 using Wpf = System.Windows.Controls.UserControl;
 
 namespace evvoVik.Views;

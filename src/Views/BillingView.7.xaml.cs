@@ -11,7 +11,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Services;
 
 namespace evvoVik.Views;
 

@@ -15,8 +15,6 @@ using System.Windows.Threading;
 using evvoVik.Bridge;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Printing;
-using evvoVik.Windows;
 
 namespace evvoVik.Views
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using evvoVik.Converters;
 using evvoVik.Data;
 using evvoVik.Models;
 #pragma warning disable CS8618   // WPF designer-filled fields/properties: assigned in InitializeComponent/factories, never by user code

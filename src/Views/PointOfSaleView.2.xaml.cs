@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using evvoVik.Bridge;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Services;
-using evvoVik.Controls;
 
 namespace evvoVik.Views
 {

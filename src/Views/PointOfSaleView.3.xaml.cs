@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Views.Dialogs;
 
 namespace evvoVik.Views;
 

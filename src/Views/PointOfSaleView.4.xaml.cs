@@ -11,10 +11,6 @@ using evvoVik.Bridge;
 using evvoVik.Data;
 using evvoVik.Models;
 using evvoVik.Print;
-using KotJob = evvoVik.Print.PrintService.KotJob;
-using CustDto = evvoVik.Bridge.CustomerDto;
-using DelDto = evvoVik.Bridge.DeliveryAddressDto;
-using ItemDto = evvoVik.Bridge.ItemDto;
 using OrderDto = evvoVik.Bridge.OrderDto;
 
 namespace evvoVik.Views;

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using evvoVik.Models;
-using evvoVik.Services;
 
 namespace evvoVik.Views;
 

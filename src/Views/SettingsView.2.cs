@@ -10,10 +10,8 @@ using evvoVik;
 using evvoVik.Bridge;
 using evvoVik.Connectivity;
 using evvoVik.Data;
-using evvoVik.Hardware;
 using evvoVik.LocalApi;
 using evvoVik.Models;
-using evvoVik.Sync;
 
 namespace evvoVik.Views;
 

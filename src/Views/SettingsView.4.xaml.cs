@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using evvoVik.Data;
 using evvoVik.Models;
-using evvoVik.Services;
 using Microsoft.Win32;
 using QRCoder;
 
@@ -79,30 +78,5 @@ public partial class SettingsView : UserControl
         public string PublicCode { get; set; } = "";
         [JsonPropertyName("url")]
         public string Url { get; set; } = "";
-    }
-
-    private async void QrOrderSwitch_Changed(object sender, RoutedEventArgs e)
-    {
-        // Ignores toggles fired before the page is ready or while values are being bound in code,
-        // so loading the page never triggers a save.
-        if (!_qrOrderReady || _binding) return;
-        bool on = QrOrderSwitch?.IsChecked == true;
-        // Falls back to rows built from an empty board when the grid has no rows of the expected
-        // type.
-        var rows = QrOrderGrid?.ItemsSource as IEnumerable<QrOrderLine>
-                   ?? BuildQrOrderRows(new QrOrderBoard());
-        try
-        {
-            // Clears any earlier error before the save so a stale message is not left showing.
-            if (QrOrderNote != null) QrOrderNote.Text = "";
-            await SaveQrOrderAsync(on, rows.ToList(), full: true);
-        }
-        catch (Exception ex)
-        {
-            // A blank exception message falls back to a localized generic failure text.
-            if (QrOrderNote != null)
-                QrOrderNote.Text = string.IsNullOrWhiteSpace(ex.Message)
-                    ? Loc.T("data_import_failed") : ex.Message;
-        }
     }
 }

@@ -174,7 +174,7 @@ namespace evvoVik.Views
                                                  RoutedEventArgs e)
         {
             // Ignores changes made by code while loading; only user clicks reach the server.
-            if (!_qrOrderReady) return;
+            if (!_qrOrderReady || _binding) return;
             bool on = QrOrderSwitch?.IsChecked == true;
             try
             {

@@ -8,7 +8,6 @@ using evvoVik.Data;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using evvoVik.Dialogs;
 using UserControl = System.Windows.Controls.UserControl;
 using ContextMenuService = System.Windows.Controls.ContextMenuService;
 using MessageBox = System.Windows.MessageBox;
