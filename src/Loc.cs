@@ -22,6 +22,9 @@ public sealed class Loc : INotifyPropertyChanged
     /// <summary>Language codes that menu fields and the UI can use.</summary>
     public static readonly string[] MenuLangs = { "en", "hi", "gu", "mr", "te", "ta", "ml", "bn", "kn" };
 
+    /// <summary>The language of a menu's base names (the names typed without a language).</summary>
+    public const string BaseLang = "en";
+
     public event PropertyChangedEventHandler? PropertyChanged;
     public event Action? Changed;
 

@@ -14,6 +14,7 @@ using Velopack.Sources;
 namespace evvoVik.Bridge;
 
 /// <summary>
-/// Declaration order gives NeedCode 0 and Ready 1.
+/// Declaration order gives NeedCode 0 and Ready 1. Unknown is NeedCode under the name App uses:
+/// no restaurant is known yet.
 /// </summary>
-public enum RestaurantClaimStatus { NeedCode, Ready }
+public enum RestaurantClaimStatus { NeedCode, Ready, Unknown = NeedCode }

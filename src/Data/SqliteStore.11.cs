@@ -211,7 +211,7 @@ WHERE type = 'parcel'
         }
     }
 
-    public List<OrderHistoryDto> LoadHistory(string? status, string? from, string? to, string? q, int? limit = null, int offset = 0, string? types = null, bool includeOpen = false)
+    public List<OrderHistoryDto> LoadHistory(string? status = null, string? from = null, string? to = null, string? q = null, int? limit = null, int offset = 0, string? types = null, bool includeOpen = false)
     {
         lock (_gate)
         {

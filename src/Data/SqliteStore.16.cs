@@ -207,7 +207,7 @@ public sealed partial class SqliteStore
             StoreKotTicket(db, order.Id, number, null, issuedAt);
     }
 
-    private static (string CategoryName, string GroupName) ItemLabels(SqliteConnection db, int itemId)
+    private static (string Category, string Group) ItemLabels(SqliteConnection db, int itemId)
     {
         if (itemId <= 0)
             return ("", "");

@@ -296,10 +296,10 @@ ORDER BY created_at ASC, id ASC";
                         var bookedTables = ParseStoredTables(
                             rd.FieldCount > 10 && !rd.IsDBNull(10) ? rd.GetString(10) : "",
                             last.TableNo, last.TableId);
-                        last.TableNo = bookedTables.Count > 0 ? bookedTables[0].tableNo : 0;
+                        last.TableNo = bookedTables.Count > 0 ? bookedTables[0].no : 0;
                         last.TableId = bookedTables.Count > 0 ? bookedTables[0].tableId : 0;
                         last.Tables = bookedTables
-                            .Select(t => new WaitlistTableDto { No = t.tableNo, Id = t.tableId })
+                            .Select(t => new WaitlistTableDto { No = t.no, Id = t.tableId })
                             .ToList();
                         last.DayToken = rd.FieldCount > 11 && !rd.IsDBNull(11) ? rd.GetInt32(11) : 0;
                         last.ViewKey = rd.FieldCount > 12 && !rd.IsDBNull(12) ? rd.GetString(12) : "";

@@ -436,7 +436,7 @@ VALUES ($m, $n, $p, 'live', $c, $c, $cid)";
 
                         InsertCustomerVisitUnlocked(
                             c, wid, mobile, name, partySize,
-                            "waiting", now);
+                            "waiting", now, null, null, 0);
                         tx.Commit();
                     }
                 }

@@ -520,4 +520,33 @@ public sealed partial class SqliteStore
         "running" or "pending" or "hold" => 2,
         _ => 1,
     };
+
+    /// <summary>How many POS operator logins exist.</summary>
+    public int CountOperators()
+    {
+        lock (_gate)
+        {
+            using var db = Open();
+            if (!HasTable(db, "pos_operators")) return 0;
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM pos_operators";
+            return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
+        }
+    }
+
+    /// <summary>Writes the employee row <paramref name="id"/>, adding it when it is not there.</summary>
+    public void UpsertEmployee(long id, string name, string role, string pin, string phone,
+        decimal reviewPoints, bool active)
+    {
+        lock (_gate)
+        {
+            using var db = Open();
+            Exec(db, "INSERT INTO users (id, outlet_id, name, pin_hash, role, is_active, created_at, phone, review_points)\r\n" +
+                     "VALUES ($id,$o,$n,$p,$r,$a,$c,$phone,$pts)\r\n" +
+                     "ON CONFLICT(id) DO UPDATE SET name = $n, pin_hash = $p, role = $r, is_active = $a, phone = $phone, review_points = $pts",
+                ("$id", id), ("$o", AppSettings.OutletId), ("$n", name), ("$p", pin), ("$r", role),
+                ("$a", active ? 1 : 0), ("$c", DateTime.Now.ToString("yyyy-MM-dd")), ("$phone", phone),
+                ("$pts", (int)decimal.Round(reviewPoints)));
+        }
+    }
 }

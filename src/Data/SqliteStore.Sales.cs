@@ -271,7 +271,7 @@ WHERE w.id NOT IN (
           // The synced flag survives only when the row existed before with flag 1 and the same
           // name and group; any change resets it to 0.
           var csync = catBefore.TryGetValue(id, out var cb)
-              && cb.synced == 1 && cb.sig == cgrp ? 1 : 0;
+              && cb.synced == 1 && cb.finger == cgrp ? 1 : 0;
           Exec(db,
               "INSERT INTO menu_categories (id, outlet_id, slug, name, icon, sort_order, is_active, names_json, group_name, captain_sync, menu_id, kot_printer_id) VALUES ($id,$o,$slug,$n,$icon,$s,1,$names,$g,$sync,$m,$k)",
               ("$id", id),
@@ -318,7 +318,7 @@ WHERE w.id NOT IN (
           // Same rule for items: the stored fingerprint of name, price, category, active flag and
           // variants must match exactly to keep the flag.
           var synced = itemBefore.TryGetValue(id, out var ib)
-              && ib.synced == 1 && ib.sig == finger ? 1 : 0;
+              && ib.synced == 1 && ib.finger == finger ? 1 : 0;
           Exec(db,
               "INSERT INTO menu_items (id, category_id, name, base_price, sort_order, is_active, names_json, captain_sync, item_code, loose_on, loose_unit, loose_price) VALUES ($id,$c,$n,$p,$s,$a,$names,$sync,$code,$lon,$lu,$lp)",
               ("$id", id),

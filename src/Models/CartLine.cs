@@ -7,9 +7,9 @@ public class CartLine : ObservableObject
     /// <summary>
     /// The key has the form itemId, or itemId:variantId for a variant line.
     /// </summary>
-    public string Key { get; init; } = ""; // itemId or itemId:variantId
-    public int ItemId { get; init; }
-    public string VariantId { get; init; } = "";
+    public string Key { get; set; } = ""; // itemId or itemId:variantId
+    public int ItemId { get; set; }
+    public string VariantId { get; set; } = "";
     private string _lineName = "";
     public string Name
     {
@@ -17,18 +17,18 @@ public class CartLine : ObservableObject
         set => SetField(ref _lineName, value);
     }
     /// <summary>Variant ka naam (agar line variant ki hai).</summary>
-    public string? VariantName { get; init; } = "";
+    public string? VariantName { get; set; } = "";
     public bool HasVariant => !string.IsNullOrWhiteSpace(VariantName);
-    public decimal Price { get; init; }
+    public decimal Price { get; set; }
     /// <summary>Loose-sale quantity (kg/litre jaisi unit mein).</summary>
-    public decimal LooseQty { get; init; }
+    public decimal LooseQty { get; set; }
     /// <summary>Loose-sale unit price (per kg/litre).</summary>
-    public decimal LooseRate { get; init; }
-    public string LooseUnit { get; init; } = "";
+    public decimal LooseRate { get; set; }
+    public string LooseUnit { get; set; } = "";
     /// <summary>
     /// Sale mode button label ("100g", "750g", "250ml", …).
     /// </summary>
-    public string LooseButton { get; init; } = "";
+    public string LooseButton { get; set; } = "";
     public bool ShowLooseButton => !string.IsNullOrWhiteSpace(LooseButton);
     /// <summary>
     /// The loose quantity shows only with a positive amount and a unit; otherwise the piece count
@@ -44,6 +44,8 @@ public class CartLine : ObservableObject
     public bool IsSynced => ServerLineId != 0;
 
     public int SyncedQty { get; set; }
+    /// <summary>The saved line's kitchen status ("held" until it goes to the kitchen).</summary>
+    public string KitchenStatus { get; set; } = "";
     private int _qty;
     public int Qty
     {

@@ -423,6 +423,8 @@ public class RoomSection : ObservableObject
 public class MenuVariant
 {
     public string Id { get; init; } = "";
+    public int ItemId { get; init; }
+    public string Icon { get; init; } = "";
     public string Name { get; init; } = "";
     public decimal Price { get; init; }
     public Dictionary<string, string>? Names { get; init; }

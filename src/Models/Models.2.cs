@@ -13,6 +13,9 @@ namespace evvoVik.Models
     /// Members have no explicit values, so their numbers follow declaration order; reordering
     /// changes any stored numbers.
     /// </summary>
-    public enum TableStatus { Blank, Running, Printed, Hold }
+    /// <summary>
+    /// Free, Available and Open are other names of Blank (no order yet); Pending is Printed.
+    /// </summary>
+    public enum TableStatus { Blank, Running, Printed, Hold, Free = Blank, Available = Blank, Open = Blank, Pending = Printed }
     public enum OrderType { DineIn, Delivery, Pickup }
 }

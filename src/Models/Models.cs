@@ -131,6 +131,25 @@ namespace evvoVik.Models
 
         // Re-render everything language-sensitive after the hotel switches language live.
         public void RefreshLang() { Raise("PriceLabel"); Raise("SalePriceLabel"); Raise("Name"); Raise("ShownName"); Raise("VariantsText"); Raise("HasVariants"); Raise("DietLabel"); }
+
+        // Card settings carried with the menu as it is saved and published.
+        public bool     IsStockTracked { get; set; }
+        public decimal  Stock          { get; set; }
+        public string   Unit           { get; set; } = "";
+        public bool     HalfFull       { get; set; }
+        public string   HalfLabel      { get; set; } = "";
+        public string   FullLabel      { get; set; } = "";
+        public bool     MulEnabled     { get; set; }
+        public string   MulLabel       { get; set; } = "";
+        public decimal  LooseRate      { get; set; }
+        public bool     SoldByUnit     { get; set; }
+        public int      KotPrinterId   { get; set; }
+        public string   ImageUrl       { get; set; } = "";
+        public string   BundledImage   { get; set; } = "";
+        public bool     IsVegetarian   { get; set; }
+        public bool     IsVegan        { get; set; }
+        public bool     HasGst         { get; set; }
+        public decimal  DiscountPct    { get; set; }
     }
 
     /// <summary>Frozen brushes for the category dots</summary>
