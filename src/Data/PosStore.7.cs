@@ -31,8 +31,8 @@ public sealed partial class PosStore
                 Code = i.Code,
                 Name = i.Name,
                 Price = i.Price,
-                CategoryId = i.CategoryId,
-                CategoryDbId = i.CategoryDbId,
+                Cat = i.CategoryId,
+                CategoryId = i.CategoryDbId,
                 KotPrinterId = i.KotPrinterId,
                 ImageUrl = i.ImageUrl,
                 ImagePath = i.BundledImage,
@@ -59,7 +59,7 @@ public sealed partial class PosStore
                 IsActive = i.IsActive,
                 Variants = i.Variants.Select(v => new MenuVariantDto
                 {
-                    Id = v.Id,
+                    Id = int.TryParse(v.Id, out var vid) ? vid : 0, Code = v.Id,
                     ItemId = v.ItemId,
                     Name = v.Name,
                     DisplayName = v.DisplayName,

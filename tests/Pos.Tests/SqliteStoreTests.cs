@@ -1,0 +1,162 @@
+using evvoVik.Bridge;
+using evvoVik.Data;
+using Xunit;
+
+namespace evvoVik.Tests;
+
+public class SqliteStoreTests
+{
+    private static SqliteStore Store => TempDataRoot.Store;
+
+    private static OrderDto NewOrder(int table, params OrderLineDto[] lines)
+    {
+        var order = new OrderDto
+        {
+            Id = Store.NextLocalId("orders"),
+            OrderNo = Store.NextOrderNo(),
+            Status = "running",
+            Type = "dine_in",
+            TableNo = table,
+            OpenedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+        };
+        order.Items.AddRange(lines.Length > 0 ? lines : new[]
+        {
+            new OrderLineDto { ItemId = 11, Name = "Tea", Qty = 2, Price = 20m },
+            new OrderLineDto { ItemId = 12, Name = "Cake", Qty = 1, Price = 90m, Note = "no nuts" },
+        });
+        order.Subtotal = order.Total = order.Items.Sum(l => l.Price * l.Qty);
+        Store.SaveOrder(order);
+        return order;
+    }
+
+    [Fact]
+    public void OrderWithLines_SavedAndLoadedBack()
+    {
+        var order = NewOrder(4);
+
+        var back = Store.LoadOrder(order.Id);
+        Assert.NotNull(back);
+        Assert.Equal(order.OrderNo, back!.OrderNo);
+        Assert.Equal(2, back.Items.Count);
+        Assert.Contains(back.Items, l => l.Name == "Cake" && l.Qty == 1 && l.Note == "no nuts");
+        Assert.Equal(order.Id, Store.LoadOpenOrder(0, 4)?.Id);
+    }
+
+    [Fact]
+    public void OutboxRow_QueuedThenAcknowledged()
+    {
+        var key = Guid.NewGuid().ToString("N");
+        Store.Enqueue("POST", "/orders", "{\"a\":1}", key);
+
+        var row = Assert.Single(Store.PeekOutbox(), r => r.Idempotency == key);
+        Assert.Equal("POST", row.Method);
+        Assert.Equal("/orders", row.Path);
+        Assert.Equal("{\"a\":1}", row.Body);
+
+        Store.AckOutbox(row.Id);
+        Assert.DoesNotContain(Store.PeekOutbox(), r => r.Idempotency == key);
+    }
+
+    [Fact]
+    public void KotTicket_DispatchQueuedAndAcknowledged()
+    {
+        var order = NewOrder(3);
+        var ticket = Store.SaveKotTicket(order.Id, "[{\"name\":\"Tea\",\"qty\":2}]");
+        Assert.True(ticket > 0);
+        Assert.Contains(ticket, Store.KotTicketNumbers(order.Id));
+
+        Store.EnqueueKotDispatch(order.Id, ticket, "[{\"name\":\"Tea\",\"qty\":2}]", "kitchen");
+        var queued = Assert.Single(Store.ListQueuedKot(), k => k.OrderId == order.Id);
+        Assert.Equal(ticket, queued.TicketNo);
+
+        var acked = Store.AckKotDispatch(queued.Id);
+        Assert.Equal(order.Id, acked?.OrderId);
+        Assert.DoesNotContain(Store.ListQueuedKot(), k => k.Id == queued.Id);
+    }
+
+    [Fact]
+    public void Payment_AndSplitPayment()
+    {
+        var paid = NewOrder(table: 5);
+        Store.AddPayment(paid.Id, "upi", 130m);
+        Assert.Equal("paid", Store.LoadOrder(paid.Id)!.Status);
+        Assert.Equal(130m, Assert.Single(Store.LoadOrderPayments(paid.Id)).Amount);
+
+        var split = NewOrder(table: 6);
+        Store.ReplaceSplitPayments(split.Id, 50m, 60m, 20m, markPaid: true);
+        Assert.Equal((50m, 60m, 20m), Store.SplitPaymentAmounts(split.Id));
+        Assert.Equal("paid", Store.LoadOrder(split.Id)!.Status);
+        // A second split replaces the first.
+        Store.ReplaceSplitPayments(split.Id, 130m, 0m, 0m, markPaid: true);
+        Assert.Equal((130m, 0m, 0m), Store.SplitPaymentAmounts(split.Id));
+    }
+
+    [Fact]
+    public void WaitlistEntry_AddedOnceAndSeated()
+    {
+        var client = Guid.NewGuid().ToString("N");
+        var list = Store.InsertWaitlist("9876543210", "Asha", 3, client);
+        var entry = Assert.Single(list, e => e.ClientId == client);
+        Assert.Equal("live", entry.Status);
+        Assert.Equal(3, entry.PartySize);
+
+        // The same client id again adds nobody.
+        Assert.Single(Store.InsertWaitlist("9876543210", "Asha", 3, client), e => e.ClientId == client);
+
+        var seated = Store.SeatWaitlistAtTables(entry.Id, new List<(int no, int tableId)> { (7, 0) });
+        Assert.Equal(7, seated.Single(e => e.Id == entry.Id).TableNo);
+    }
+
+    [Fact]
+    public void BookVoucher_PostedToTheLedger()
+    {
+        var date = DateTime.Today.ToString("yyyy-MM-dd");
+        var id = Store.InsertBookEntry("purchase", date, "", new Dictionary<string, string> { ["Party"] = "Sharma Traders" });
+        BookEngine.PostBill("purchase", date, "Sharma Traders", BookEngine.PurchaseAccount, BookEngine.CashAccount,
+            paid: false, bill: "P-1", entryId: id, new[] { ("Rice", 10m, 500m, "KG") });
+
+        var lines = Store.ListLedgerLines("Sharma Traders", BookEngine.Creditors, date, date);
+        Assert.Contains(lines, l => l.Bill == "P-1" && l.Credit.Contains("500"));
+        Assert.Contains(Store.ListLedgerAccounts(date), a => a.Name == BookEngine.PurchaseAccount);
+    }
+
+    [Fact]
+    public void OrderHistory_PagedAndFiltered()
+    {
+        for (var i = 0; i < 3; i++)
+        {
+            var o = NewOrder(table: 20 + i);
+            Store.AddPayment(o.Id, "cash", o.Total);
+        }
+        var day = DateTime.Today.ToString("yyyy-MM-dd");
+
+        var first = Store.PageHistory("paid", day, day, null, page: 1, size: 2);
+        Assert.True(first.Total >= 3);
+        Assert.Equal(2, first.Orders.Count);
+        Assert.All(first.Orders, o => Assert.Equal("paid", o.Status));
+        var second = Store.PageHistory("paid", day, day, null, page: 2, size: 2);
+        Assert.DoesNotContain(second.Orders, o => first.Orders.Any(f => f.Id == o.Id));
+
+        var open = NewOrder(30, new OrderLineDto { ItemId = 40, Name = "Masala Dosa", Qty = 1, Price = 120m });
+        var running = Store.LoadHistory("running", day, day);
+        Assert.Contains(running, o => o.Id == open.Id && o.Items == "1x Masala Dosa");
+        Assert.DoesNotContain(running, o => o.Status != "running");
+        Assert.Contains(Store.LoadHistory(null, day, day, open.OrderNo), o => o.Id == open.Id);
+    }
+
+    [Fact]
+    public void Backup_WrittenAndRestored()
+    {
+        var order = NewOrder(table: 9);
+        var folder = TempDataRoot.NewFolder("pos-backup");
+        Store.WriteRestaurantBackup(folder);
+        var backup = Assert.Single(Store.ListBackups(folder));
+        Assert.Equal("TST01", backup.Code);
+
+        // A change made after the backup is gone once the backup is restored.
+        var later = NewOrder(table: 10);
+        Store.RestoreBackup(backup.Path);
+        Assert.NotNull(Store.LoadOrder(order.Id));
+        Assert.Null(Store.LoadOrder(later.Id));
+    }
+}
