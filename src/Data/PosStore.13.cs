@@ -25,11 +25,11 @@ public sealed partial class PosStore
     {
         var have = existing.Items
             .Where(line => line.Qty > 0)
-            .GroupBy(line => LineKey(line.ItemId, line.Name, line.Qty, line.Note))
+            .GroupBy(line => LineOrderKey(line.ItemId, line.Name, line.Qty, line.Note))
             .ToDictionary(group => group.Key, group => group.Count());
         var want = incoming
             .Where(line => line.Qty > 0)
-            .GroupBy(line => LineKey(line.ItemId, line.Name, line.Qty, line.Note))
+            .GroupBy(line => LineOrderKey(line.ItemId, line.Name, line.Qty, line.Note))
             .ToDictionary(group => group.Key, group => group.Count());
         // Equal key counts plus every wanted key having the same count in the existing lines makes
         // the two multisets equal.
@@ -162,7 +162,7 @@ public sealed partial class PosStore
         return paidOrder;
     }
 
-    public OrderDto CancelLocalOrder(int orderId, string? idempotencyKey)
+    public OrderDto CancelLocalOrder(int orderId, string? idempotencyKey = null)
     {
         RequireClaimedRestaurant();
         if (!string.IsNullOrWhiteSpace(idempotencyKey)

@@ -54,7 +54,7 @@ public sealed partial class PosStore
         {
             ClearOrder(source);
             ApplyOrder(dest, order);
-            PersistTables(tableStateOnly: true);
+            PersistTables();
             RaiseChanged();
         });
 
@@ -155,7 +155,7 @@ public sealed partial class PosStore
 
             foreach (var t in targets)
                 ApplyOrder(t, order);
-            PersistTables(tableStateOnly: true);
+            PersistTables();
             RaiseChanged();
         });
     }
@@ -180,7 +180,7 @@ public sealed partial class PosStore
         {
             var table = FindFloorTable(order.TableId, order.TableNo ?? 0);
             if (table is not null) ClearOrder(table);
-            PersistTables(tableStateOnly: true);
+            PersistTables();
             RaiseChanged();
         });
     }

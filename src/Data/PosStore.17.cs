@@ -30,7 +30,7 @@ public sealed partial class PosStore
             // Nothing local has been refreshed yet. Sync one last time so
             // offline work cannot be shadowed by cloud data.
             if (!PrivateMode)
-                await PushSnapshotAsync(flushQueue: true).ConfigureAwait(false);
+                await PushSnapshotAsync(force: true).ConfigureAwait(false);
             // Revived again after the snapshot push, so entries that failed during it get another
             // chance in the drain below.
             SqliteStore.Current.ReviveDeadLetterOutbox();
@@ -73,7 +73,7 @@ public sealed partial class PosStore
                 await DownloadCloudMenuAsync().ConfigureAwait(false);
             }
             // Commit runs on the UI thread only after every download step finished.
-            OnUi(CommitFromStore);
+            OnUi(ReloadFromLocalDb);
         }
         catch (Exception ex)
         {

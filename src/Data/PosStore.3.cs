@@ -713,7 +713,7 @@ public sealed partial class PosStore
 
     // ----- History queries -------------------------------------------------
 
-    public List<OrderHistoryRow> QueryHistory(string? status, string? from, string? to, string? q)
+    public List<OrderHistoryRow> QueryHistory(string? status = null, string? from = null, string? to = null, string? q = null)
     {
         return SqliteStore.Current.LoadHistory(status, from, to, q).Select(ToHistory).ToList();
     }

@@ -40,10 +40,10 @@ public sealed partial class PosStore
         var saved = SqliteStore.Current.LoadOrder(order.Id) ?? order;
         KeepSection(saved, table);
         ReleaseBookingForPlacedOrder(saved);
-        if (sendKot) SendKotTicket(saved, printOnline: false, serverPrinted: true, tokenOverride: fresh);
-        ConsumeMenuStock(saved.Items, "Sale " + saved.OrderNo, alert: false);
+        if (sendKot) SendKotTicket(saved, knownTicketNo: fresh);
+        ConsumeMenuStock(saved.Items, "Sale " + saved.OrderNo);
         ApplyOrder(table, saved);
-        PersistTables(release: true);
+        PersistTables();
         return saved;
     }
 
@@ -75,11 +75,11 @@ public sealed partial class PosStore
         var lines = ToOrderLines(newLines);
         if (lines.Count > 0)
         {
-            if (sendKot) SendKotTicket(saved, lines, printOnline: false, serverPrinted: true, tokenOverride: fresh);
-            ConsumeMenuStock(lines, "Sale " + saved.OrderNo, alert: false);
+            if (sendKot) SendKotTicket(saved, lines, knownTicketNo: fresh);
+            ConsumeMenuStock(lines, "Sale " + saved.OrderNo);
         }
         ApplyOrder(table, saved);
-        PersistTables(release: true);
+        PersistTables();
         return saved;
     }
     private async Task<OrderDto?> RecoverOpefenbeTixsync(FloorTable table, ApiException ex)
@@ -214,7 +214,7 @@ public sealed partial class PosStore
             if (!store.HasSections() || !store.HasMenu())
             {
                 ApplyDemoSeed();
-                PersistTables(release: true);
+                PersistTables();
                 PersistMenu();
                 SeedStockAndStaff();
             }
@@ -231,7 +231,7 @@ public sealed partial class PosStore
         if (seed && (Rooms.Count == 0 || Menu.Count == 0))
         {
             ApplyDemoSeed();
-            PersistTables(release: true);
+            PersistTables();
             PersistMenu();
             ApplyTables(store.LoadTables());
             ApplyMenu(store.LoadMenu());
@@ -464,7 +464,7 @@ public sealed partial class PosStore
         try { await SandboxIngest.PollAsync().ConfigureAwait(false); } catch { }
         MenuResponse menu;
         try { menu = await MenuBridge.PullFromServerAsync().ConfigureAwait(false); }
-        catch { menu = await MenuBridge.CatalogAsync(refresh: true).ConfigureAwait(false); }
+        catch { menu = await MenuBridge.CatalogAsync(admin: true).ConfigureAwait(false); }
         ReplaceMenuFromServer(menu);
     });
 
@@ -483,7 +483,7 @@ public sealed partial class PosStore
             throw new InvalidOperationException(Loc.T("import_needs_internet"));
         }
 
-        var menu = await MenuBridge.CatalogAsync(refresh: true).ConfigureAwait(false);
+        var menu = await MenuBridge.CatalogAsync(admin: true).ConfigureAwait(false);
         ReplaceMenuFromServer(menu);
         // A relay failure does not undo the import that already succeeded.
         try { RelayClient.Current.PublishEvent("menu.updated", LocalMenu()); } catch { }

@@ -55,7 +55,7 @@ public sealed partial class PosStore
         }
         var catIndex=1;
         foreach(var c in data.Categories){
-            var mode=LangModeOf(c);
+            var mode=BuildDailyPageLanguage(c);
             var name=Loc.MenuName(c.Name,c.Names,mode);
             var icon=string.IsNullOrWhiteSpace(c.Icon)?"\uE8A5":c.Icon;
             var existing=Categories.FirstOrDefault(x=>x.Id==c.Id);
@@ -99,7 +99,7 @@ public sealed partial class PosStore
         for(var i=0;i<data.Items.Count;i++){
             var src=data.Items[i];
             var item=Menu.FirstOrDefault(m=>m.Id==src.Id);
-            var mode=LangModeOf(CategoryFor(data,src));
+            var mode=BuildDailyPageLanguage(CategoryFor(data,src));
             if(item==null){
                 // Math.Min guards against inserting past the end while earlier items are still
                 // missing.

@@ -92,7 +92,7 @@ public sealed partial class PosStore
                 catch (Exception ex)
                 {
                     error = ex;
-                    slog.Log($"[Kot] {ex.Message}");
+                    AppGuard.Write(ex);
                 }
             }
 
@@ -473,7 +473,8 @@ public sealed partial class PosStore
                     }
                 }
                 // The merged layout is saved and pushed to the cloud.
-                PersistTables(pushCloud: true);
+                PersistTables();
+                if (!PrivateMode && CloudSyncEnabled) _ = PushFloorNow();
                 RaiseChanged();
             }
             catch (Exception ex) { AppGuard.Note(ex); }

@@ -31,7 +31,7 @@ namespace evvoVik.Data
             if (lines.Count == 0)
                 throw new InvalidOperationException(Loc.T("no_items_on_order"));
 
-            SendKotTicket(order, lines, printImmediately: false, log: true, previousQty: 0);
+            SendKotTicket(order, lines, waitForPrint: false);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace evvoVik.Data
                     forcedName = FindKotPrinter(printerGroup.Key)?.PrinterName ?? "";
                 try
                 {
-                    var printerName = PrintService.PrintKot(slice, 0, forcedName, silent: true);
+                    var printerName = PrintService.PrintKot(slice, 0, forcedName);
                     if (!string.IsNullOrWhiteSpace(printerName) &&
                         !printers.Contains(printerName, StringComparer.OrdinalIgnoreCase))
                         printers.Add(printerName);
@@ -368,7 +368,7 @@ namespace evvoVik.Data
             // A blank return from SendKotTicket means nothing was drafted, so no printed notice is
             // raised.
             var drafted = !string.IsNullOrWhiteSpace(SendKotTicket(order, held,
-                printImmediately: false, log: true, previousQty: 0, updatePdfOnFailure: true));
+                waitForPrint: false));
             if (drafted)
                 AppNotify.Printed(order, true);
 
@@ -388,7 +388,7 @@ namespace evvoVik.Data
             var held = order.Items.Where(IsKitchenHeld).ToList();
             if (held.Count == 0)
                 return order;
-            SendKotTicket(order, held, printImmediately: false, log: true, previousQty: 0);
+            SendKotTicket(order, held, waitForPrint: false);
             var again = SqliteStore.Current.LoadOrder(orderId) ?? order;
             RelayClient.Current.PublishEvent("tables.updated", LocalTables());
             return again;

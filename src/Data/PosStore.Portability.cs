@@ -256,6 +256,8 @@ public sealed partial class PosStore
         AppSettings.Pin = pin;
         if (applyMode) ApplyOutletRegistration(outlet);
         LaunchHint = null;
+        // A new sign-in restarts the drain loop for this restaurant.
+        StartOutboxLoop();
     }
 
     /// <summary>Owner chose mode and bill edit in the register screen; keep every setting locally.</summary>
@@ -370,7 +372,7 @@ public sealed partial class PosStore
             RecallOpenSeats();
             LoadPrintSettings();
             LoadOnlineChannels();
-            LoadPinnedFavorites();
+            LoadPinnedCategories();
             // An admin login is seeded only when asked to, and only when no employees or operators
             // exist.
             if (seedIfEmpty && Employees.Count == 0 && SqliteStore.Current.CountOperators() < 1)

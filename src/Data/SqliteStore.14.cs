@@ -549,7 +549,7 @@ LIMIT 1";
     /// Returns an empty list for order 0 without opening the database; rows come back in line
     /// order.
     /// </summary>
-    public List<(int LineId, string Name, int Qty)> ListKotSent(int orderId)
+    public List<(int ServerLineId, string Name, int Qty)> ListKotSent(int orderId)
     {
         var list = new List<(int, string, int)>();
         if (orderId == 0) return list;

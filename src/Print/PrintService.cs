@@ -1837,7 +1837,7 @@ public static class PrintService
         var s = PosStore.Current.Print;
         var profile = PosStore.Current.InvoiceForScreen(screen);
         // The outlet name falls back from the order to the settings, then to "Evvovik".
-        var outlet = TextFallback.IfEmpty(TextFallback.IfEmpty(order.OutletName, s.OutletName), "Evvovik");
+        var outlet = StringExtensions.IfEmpty(StringExtensions.IfEmpty(order.OutletName, s.OutletName), "Evvovik");
         var title = profile == null || string.IsNullOrWhiteSpace(profile.Title)
             ? outlet
             : profile.Title.Trim();
