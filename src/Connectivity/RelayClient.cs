@@ -61,22 +61,25 @@ public sealed class RelayClient
     /// <summary>Closes the socket and ends the loop.</summary>
     public void Stop()
     {
+        CancellationTokenSource cts;
         ClientWebSocket? socket;
         lock (_gate)
         {
             if (_cts == null) return;
-            _cts.Cancel();
+            cts = _cts;
             _cts = null;
             socket = _socket;
             _socket = null;
             _status = "off";
         }
+        // The close frame goes out before the loop is cancelled: cancelling a pending receive
+        // aborts the socket without a close.
         if (socket != null)
         {
-            try { socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(TimeSpan.FromSeconds(2)); }
+            try { socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(TimeSpan.FromSeconds(2)); }
             catch { /* already gone */ }
-            socket.Dispose();
         }
+        cts.Cancel();
     }
 
     /// <summary>Sends an event to the relay while connected; otherwise it is dropped.</summary>
@@ -114,7 +117,7 @@ public sealed class RelayClient
                     await socket.ConnectAsync(new Uri(url), ct).ConfigureAwait(false);
                     lock (_gate)
                     {
-                        if (ct.IsCancellationRequested) break;
+                        if (!IsCurrent(ct)) break;
                         _socket = socket;
                         _status = "connected";
                     }
@@ -147,8 +150,11 @@ public sealed class RelayClient
     private void SetStatus(string status, CancellationToken ct)
     {
         lock (_gate)
-            if (!ct.IsCancellationRequested) _status = status;
+            if (IsCurrent(ct)) _status = status;
     }
+
+    /// <summary>Whether the loop of this token is still the started one (caller holds _gate).</summary>
+    private bool IsCurrent(CancellationToken ct) => _cts != null && _cts.Token == ct;
 
     private async Task ReceiveAsync(ClientWebSocket socket, CancellationToken ct)
     {

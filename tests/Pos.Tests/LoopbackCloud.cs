@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace evvoVik.Tests;
 
 /// <summary>
-/// A small HTTP server on a loopback address that stands for the cloud in a test; the test gives
+/// A small HTTP and WebSocket server on a loopback address that stands for the cloud in a test; the test gives
 /// the handler. 127.0.0.2 because the program rewrites 127.0.0.1 and localhost.
 /// </summary>
 internal sealed class LoopbackCloud : IAsyncDisposable
@@ -27,6 +27,7 @@ internal sealed class LoopbackCloud : IAsyncDisposable
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://127.0.0.2:0");
         var app = builder.Build();
+        app.UseWebSockets();
         app.Run(handler);
         await app.StartAsync();
         return new LoopbackCloud(app, app.Urls.First().TrimEnd('/') + "/api");

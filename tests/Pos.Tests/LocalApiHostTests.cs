@@ -1,0 +1,64 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using evvoVik.LocalApi;
+using Xunit;
+
+namespace evvoVik.Tests;
+
+public class LocalApiHostTests : IAsyncLifetime
+{
+    private readonly HttpClient _http = new();
+    private string _base = "";
+
+    public async Task InitializeAsync()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        TempDataRoot.Store.SetKv("lan_port", port.ToString());
+        await LocalApiHost.Current.StartAsync();
+        Assert.True(LocalApiHost.Current.IsListening, LocalApiHost.Current.LastError);
+        _base = $"http://127.0.0.1:{port}/api/v1";
+    }
+
+    public async Task DisposeAsync()
+    {
+        _http.Dispose();
+        await LocalApiHost.Current.StopAsync();
+    }
+
+    [Fact]
+    public async Task Health_Answers_AndATableReadWithoutTokenIsRefused()
+    {
+        var health = JsonDocument.Parse(await _http.GetStringAsync(_base + "/health")).RootElement;
+        Assert.True(health.GetProperty("ok").GetBoolean());
+        Assert.Equal("TST01", health.GetProperty("data").GetProperty("outlet").GetString());
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _http.GetAsync(_base + "/tables")).StatusCode);
+        var wrong = new HttpRequestMessage(HttpMethod.Get, _base + "/tables");
+        wrong.Headers.Add("X-Device-Token", "bb_not-a-token");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _http.SendAsync(wrong)).StatusCode);
+    }
+
+    // Pairing over HTTP also tells the screens a captain was seen, which needs WPF; here the
+    // pairing and the token check run in the store, and the reads go through LanOperations.
+    [Fact]
+    public void Device_PairsWithTheCode_AndItsTokenIdentifiesIt()
+    {
+        var store = TempDataRoot.Store;
+        var (code, _) = store.GetPairingCode();
+        Assert.Throws<InvalidOperationException>(() => store.PairDevice(code + "9", "Phone", "phone-x"));
+
+        var pair = store.PairDevice(code, "Waiter phone", "phone-1");
+        Assert.Equal("phone-1", store.AuthenticateAndTouch(pair.Token));
+        Assert.Null(store.AuthenticateAndTouch("bb_" + Guid.NewGuid().ToString("N")));
+
+        var tables = JsonSerializer.SerializeToElement(LanOperations.Dispatch("tables.list", null, null, "r1", pair.DeviceId));
+        Assert.True(tables.GetProperty("ok").GetBoolean());
+        Assert.True(tables.GetProperty("data").TryGetProperty("sections", out _));
+        var menu = JsonSerializer.SerializeToElement(LanOperations.Dispatch("menu.list", null, null, "r2", pair.DeviceId));
+        Assert.True(menu.GetProperty("data").TryGetProperty("items", out _));
+    }
+}

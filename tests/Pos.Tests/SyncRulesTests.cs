@@ -1,0 +1,109 @@
+using System.Text;
+using evvoVik.Bridge;
+using evvoVik.Connectivity;
+using evvoVik.Data;
+using Microsoft.AspNetCore.Http;
+using Xunit;
+
+namespace evvoVik.Tests;
+
+public class SyncRulesTests
+{
+    private static SqliteStore Store => TempDataRoot.Store;
+
+    private static int QueuedRowId(string key) => Store.PeekOutbox().Single(r => r.Idempotency == key).Id;
+
+    [Fact]
+    public async Task OutboxDrain_AcksDeliveredAndConflicts_KeepsRowsOn5xx()
+    {
+        _ = Store;
+        var seen = new List<string>();
+        await using var cloud = await LoopbackCloud.StartAsync(ctx =>
+        {
+            lock (seen) seen.Add(ctx.Request.Method + " " + ctx.Request.Path);
+            ctx.Response.StatusCode = ctx.Request.Path.Value!.EndsWith("/2") ? 409
+                : ctx.Request.Path.Value.EndsWith("/3") ? 503 : 200;
+            return ctx.Response.WriteAsync("{}");
+        });
+        var apiBase = AppSettings.ApiBase;
+        AppSettings.ApiBase = cloud.BaseUrl;
+        try
+        {
+            foreach (var row in Store.PeekOutbox()) Store.AckOutbox(row.Id);
+            var keys = new[] { "drain-1-" + Guid.NewGuid(), "drain-2-" + Guid.NewGuid(), "drain-3-" + Guid.NewGuid() };
+            Store.Enqueue("PATCH", "/menu/items/1", "{\"name\":\"Tea\"}", keys[0]);
+            Store.Enqueue("DELETE", "/menu/items/2", null, keys[1]);
+            Store.Enqueue("PATCH", "/menu/items/3", "{}", keys[2]);
+
+            await (Task)Private.Call(typeof(PosStore), PosStore.Current, "DrainOutboxAsync")!;
+
+            Assert.Equal(new[] { "PATCH /api/menu/items/1", "DELETE /api/menu/items/2", "PATCH /api/menu/items/3" }, seen);
+            var left = Assert.Single(Store.PeekOutbox());
+            Assert.Equal((keys[2], 1), (left.Idempotency, left.AttemptCount));
+        }
+        finally
+        {
+            AppSettings.ApiBase = apiBase;
+            foreach (var row in Store.PeekOutbox()) Store.AckOutbox(row.Id);
+        }
+    }
+
+    [Fact]
+    public void ClientErrors_RetryOrderRowsAlways_OtherRowsUpToSevenAttempts()
+    {
+        bool Retry(string path, int attempts) => (bool)Private.Call(typeof(PosStore), null, "ShouldRetryClientError",
+            new OutboxRow { Method = "POST", Path = path, AttemptCount = attempts }, new ApiException("bad", 422))!;
+
+        Assert.True(Retry("/orders", 50));
+        Assert.True(Retry("/orders/12/pay", 50));
+        Assert.True(Retry("/menu/items/4", 6));
+        Assert.False(Retry("/menu/items/4", 7));
+    }
+
+    [Fact]
+    public void OnlineIngest_StoresAnOrderOnce_AndLeavesOthersParked()
+    {
+        _ = Store;
+        var order = new OrderDto { Id = 9001, OrderNo = "WEB-" + Guid.NewGuid().ToString("N")[..6], Channel = "online" };
+        Assert.False(OnlineOrderIngest.TryEnqueue(order));             // no lines: parked
+        order.Items.Add(new OrderLineDto { ItemId = 1, Name = "Tea", Qty = 1, Price = 20m });
+
+        // Already stored under its key: acknowledged again, nothing added.
+        var local = new OrderDto { Id = Store.NextLocalId("orders"), OrderNo = order.OrderNo, Status = "running", Items = { order.Items[0] } };
+        Store.SaveOrder(local);
+        Store.RememberIdempotency("online:" + order.OrderNo, local.Id);
+        Assert.True(OnlineOrderIngest.TryEnqueue(order));
+        Assert.Single(Store.LoadHistory(null, null, null, order.OrderNo));
+
+        // Waiter orders are confirmed from the captain app and never stored here.
+        Assert.True(OnlineOrderIngest.TryEnqueue(new OrderDto { Channel = "waiter", Items = { order.Items[0] } }));
+        PosStore.Current.OnlineChannels.Accepting = false;
+        try { Assert.False(OnlineOrderIngest.TryEnqueue(new OrderDto { OrderNo = "WEB-X", Channel = "zomato", Items = { order.Items[0] } })); }
+        finally { PosStore.Current.OnlineChannels.Accepting = true; }
+    }
+
+    [Fact]
+    public void MdnsAnnouncement_NamesTheServiceAndThePort()
+    {
+        var packet = (byte[])Private.Call(typeof(MdnsAdvertiser), null, "BuildPacket", "bb-server", 8799, "server-1")!;
+        var at = 12;
+        string Name()
+        {
+            var parts = new List<string>();
+            for (int len; (len = packet[at++]) != 0; at += len) parts.Add(Encoding.UTF8.GetString(packet, at, len));
+            return string.Join(".", parts);
+        }
+        int U16() { var v = packet[at] << 8 | packet[at + 1]; at += 2; return v; }
+
+        Assert.Equal(0x8400, packet[2] << 8 | packet[3]);
+        Assert.True((packet[6] << 8 | packet[7]) >= 3);
+        Assert.Equal("_evvovik._tcp.local", Name());
+        Assert.Equal(12, U16());                                        // PTR
+        at += 6 + 2;                                                    // class, TTL, length
+        Assert.Equal("bb-server._evvovik._tcp.local", Name());
+        Assert.Equal("bb-server._evvovik._tcp.local", Name());
+        Assert.Equal(33, U16());                                        // SRV
+        at += 6 + 2 + 4;                                                // class, TTL, length, priority, weight
+        Assert.Equal(8799, U16());
+    }
+}
