@@ -100,7 +100,7 @@ namespace evvoVik
             // If orders are already queued at startup, the rail is revealed once the window has
             // finished building.
             if (PosStore.Current.Incoming.Count > 0)
-                Dispatcher.BeginInvoke(() => _tablesView.RevealIncomingRail(fullscreen: true));
+                Dispatcher.BeginInvoke(() => _tablesView.RevealIncomingRail(force: true));
         }
 
         private bool _loggingOut;
@@ -133,7 +133,7 @@ namespace evvoVik
             Loc.Current.Changed -= OnLanguageChanged;
             AppNotify.Posted -= OnNoticePosted;
             PosStore.Current.Incoming.CollectionChanged -= OnIncomingQueueChanged;
-            var launch = new LaunchWindow(null, isLocked: false, billerLogin: true);
+            var launch = new LaunchWindow(null, askPin: false, biller: true);
             Application.Current.MainWindow = launch;
             launch.Show();
             Close();
@@ -149,7 +149,7 @@ namespace evvoVik
             {
                 if (notice.Kind == AppNoticeKind.Incoming)
                 {
-                    _tablesView.RevealIncomingRail(fullscreen: true);
+                    _tablesView.RevealIncomingRail(force: true);
                     return;
                 }
                 // The stored count stops at 99, and the badge shows "9+" above 9. Incoming-order
@@ -162,7 +162,7 @@ namespace evvoVik
 
         private void OnIncomingQueueChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            Dispatcher.BeginInvoke(() => _tablesView.RevealIncomingRail(fullscreen: false));
+            Dispatcher.BeginInvoke(() => _tablesView.RevealIncomingRail(force: false));
         }
 
         private void OnPosChanged()
@@ -358,7 +358,7 @@ namespace evvoVik
         {
             if (!_langReady) return;
             if (LangSelect.SelectedItem is ComboBoxItem item && item.Tag is string code)
-                Loc.Current.SetLang(code, save: true);
+                Loc.Current.SetLang(code, persist: true);
         }
 
         /// <summary>

@@ -148,7 +148,7 @@ public sealed partial class SqliteStore {
   }
 
   /// <summary>Non-cancelled orders with at least one live line, for Sales.</summary>
-  public List<SalesBill> LoadSalesBills(string? from, string? to) {
+  public List<SalesBill> LoadSalesBills(string? from = null, string? to = null) {
     var list = new List<SalesBill>();
     var f = (from ?? "").Trim();
     var t = (to ?? "").Trim();

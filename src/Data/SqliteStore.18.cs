@@ -23,8 +23,8 @@ public sealed partial class SqliteStore
     /// ties within a date. Dates are compared as text, so stored dates must sort in calendar order
     /// as strings.
     /// </summary>
-    public List<BookEntry> ListBookEntries(string section, string? from, string? to,
-        IReadOnlyCollection<string>? categories)
+    public List<BookEntry> ListBookEntries(string section, string? from = null, string? to = null,
+        IReadOnlyCollection<string>? categories = null)
     {
         lock (_gate)
         {

@@ -367,8 +367,7 @@ public partial class BillingView
                 try { CatSelect.ItemsSource = null; CatSelect.ItemsSource = cats; } finally { _syncingCat = false; }
             }
         }
-        var look = PickupLook;
-        look.Paint(PosStore.Current.Categories, PosStore.Current.Menu);
+        PickupLook.Paint(PosStore.Current.Categories, PosStore.Current.Menu);
         // A selection id not present in the store falls back to the first sidebar category.
         var activeCat = PosStore.Current.Categories.FirstOrDefault(c => c.Id == _activeCat)
                      ?? cats.FirstOrDefault();

@@ -424,7 +424,7 @@ public partial class BillingView : Wpf
             }), DispatcherPriority.Input);
             return;
         }
-        AddToCart(item, sale.Count == 1 ? sale[0] : null, sizePick: true);
+        AddToCart(item, sale.Count == 1 ? sale[0] : null);
     }
 
     /// <summary>"From Menu" rates that billing may SELL, in the order the menu

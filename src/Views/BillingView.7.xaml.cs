@@ -46,14 +46,14 @@ public partial class BillingView : UserControl
             if (match.IsCategory)
             {
                 var cat = PosStore.Current.Categories.FirstOrDefault(c => c.Id == match.Id);
-                if (cat != null) SelectCategory(cat, scrollNav: false);
+                if (cat != null) SelectCategory(cat);
             }
             else if (int.TryParse(match.Id, out int itemId))
             {
                 var item = PosStore.Current.Menu.FirstOrDefault(i => i.Id == itemId);
                 if (item == null) return;
                 var cat = PosStore.Current.Categories.FirstOrDefault(c => c.Id == item.CategoryId);
-                if (cat != null) SelectCategory(cat, scrollNav: false);
+                if (cat != null) SelectCategory(cat);
 
                 // The card is selected only if it is actually in the grid for the category just
                 // selected. An item whose category is missing leaves the grid unchanged.

@@ -29,6 +29,10 @@ public partial class BillingView : UserControl
 {
     // ─────────────────────────────────── actions
 
+    /// <summary>The save buttons' call of <see cref="Act"/>, in their argument order.</summary>
+    private Task SaveBillAsync(bool sendKot, bool printBill, bool settle = false, bool leave = false, bool printKotSlip = true) =>
+        Act(sendKot, printKotSlip, printBill, settle, leave);
+
     /// <summary>
     /// The one and only Save button. Order state: optionally prints+persists.
     /// Edit state: SAVES AND RESETS TO OPEN. Pay state: finishes paid.

@@ -54,10 +54,10 @@ public partial class OpenOrderPanel : System.Windows.Controls.UserControl
             PosStore.Current.Changed -= OnStoreChanged;
         };
         OrderRail.Attach(
-            host: this,
-            shell: () => Parent as Grid,
-            hostColumn: () => Grid.GetColumn(this),
-            translation: PanelTranslation);
+            lifetime: this,
+            layout: () => Parent as Grid,
+            column: () => Grid.GetColumn(this),
+            slide: PanelTranslation);
     }
 
     private void CloseRail_Click(object sender, RoutedEventArgs e)

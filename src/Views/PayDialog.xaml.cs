@@ -33,7 +33,7 @@ public partial class PayDialog : Window
         // area.
         Loaded += (_, _) => KeepOnScreen();
 
-        _bill = new BillingView(table, includeSave: false, hideTableLabel: false);
+        _bill = new BillingView(table);
         _bill.UsePayDialog();
         _bill.CloseRequested += () =>
         {
@@ -52,7 +52,7 @@ public partial class PayDialog : Window
             if (!_openBilling)
                 return;
             if (Owner is MainWindow main)
-                main.ShowBilling(_table, fullBilling: true, PosStore.Current.BillEditEnabled);
+                main.ShowBilling(_table, orderEdit: PosStore.Current.BillEditEnabled);
         };
 
         Host.Content = _bill;

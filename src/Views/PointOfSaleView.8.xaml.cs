@@ -13,6 +13,10 @@ namespace evvoVik.Views;
 
 public partial class PointOfSaleView : UserControl
 {
+    /// <summary>The save buttons' call of <see cref="RunActionAsync"/>, in their argument order.</summary>
+    private Task SaveBillAsync(bool sendKot, bool printBill, bool settle = false, bool leave = false, bool printKotSlip = true) =>
+        RunActionAsync(sendKot, printKotSlip, printBill, settle, leave);
+
     private async Task RunActionAsync(
         bool sendKot = false,
         bool printKotSlip = false,

@@ -24,6 +24,18 @@ public partial class SettingsView : UserControl
     /// </summary>
     private bool _bindingUsers;
     private string? _editingUser;
+    /// <summary>Set while the invoice form is filled in from a profile, so its handlers save nothing.</summary>
+    private bool _invoiceBinding;
+    /// <summary>The invoice profile the form shows; the form is written back to it before another is shown.</summary>
+    private string? _shownInvoiceId;
+    /// <summary>The rights grids are built once.</summary>
+    private bool _rightsReady;
+    /// <summary>Set while one rights box updates its siblings.</summary>
+    private bool _rightsClick;
+    /// <summary>Set while a missing data file is being recovered, so the page does not start a second recovery.</summary>
+    private bool _recoveringFile;
+    /// <summary>Set by a real click on the Private Mode box, so only that click's change is acted on.</summary>
+    private bool _privateArmed;
 
     private static CheckBox? FindBox(Grid row, string key, string mode)
     {
@@ -382,9 +394,9 @@ public partial class SettingsView : UserControl
         try
         {
             SqliteStore.Current.SaveOperator(label, username, password,
-                clearLockPin: ClearLockPinBox.IsChecked == true,
+                clearPin: ClearLockPinBox.IsChecked == true,
                 lockPin: pin,
-                pageAccess: pages, menuAccess: menus, create: creating);
+                pages: pages, menus: menus, isNew: creating);
             UserForm.Visibility = Visibility.Collapsed;
             _editingUser = null;
             BindUsers();

@@ -141,8 +141,7 @@ public partial class TablesView : UserControl
     void OpenDirectBill()
     {
         var bill = new BillingView(
-            new FloorTable { Number = 0, Zone = "Direct", Status = TableStatus.Blank },
-            showRoomBanner: false, modal: false);
+            new FloorTable { Number = 0, Zone = "Direct", Status = TableStatus.Blank });
         // When the bill closes while direct mode is still on, a fresh one opens at once, so the
         // home area is never left empty.
         bill.CloseRequested += () =>
