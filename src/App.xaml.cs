@@ -10,6 +10,9 @@ using Velopack;
 
 public partial class App : Application
 {
+    // Velopack's install and update hooks run first, before any window or store is opened.
+    static App() => VelopackApp.Build().Run();
+
     // Downloaded update held between the startup check and a click.
     static readonly SemaphoreSlim UpdateGate = new(1, 1);
     static UpdateManager? _readyManager;
