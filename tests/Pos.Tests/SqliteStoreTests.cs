@@ -159,4 +159,27 @@ public class SqliteStoreTests
         Assert.NotNull(Store.LoadOrder(order.Id));
         Assert.Null(Store.LoadOrder(later.Id));
     }
+
+    // What the start loads for the screens (PosStore.Initialize runs on the WPF dispatcher).
+    [Fact]
+    public void MenuAndFloor_SavedAndLoadedBack()
+    {
+        var menu = new MenuResponse();
+        menu.Categories.Add(new MenuCategoryDto { Id = "drinks", DbId = 7, Name = "Beverages" });
+        menu.Items.Add(new MenuItemDto { Id = 71, Cat = "drinks", CategoryId = 7, Name = "Lassi", Price = 70m,
+            Variants = { new MenuVariantDto { Code = "large", Name = "Large", Price = 90m } } });
+        Store.SaveMenu(menu);
+        var item = Assert.Single(Store.LoadMenu().Items, i => i.Id == 71);
+        Assert.Equal(("Lassi", 70m, "drinks"), (item.Name, item.Price, item.Cat));
+        Assert.Equal(90m, Assert.Single(item.Variants).Price);
+
+        var floor = new TablesResponse();
+        var section = new TableSectionDto { Id = 1, Name = "Ground", GridCols = 4 };
+        section.Tables.Add(new TableDto { Id = 1, No = 1, Seats = 4, Status = "blank" });
+        section.Tables.Add(new TableDto { Id = 2, No = 2, Seats = 2, Status = "blank" });
+        floor.Sections.Add(section);
+        Store.SaveTables(floor);
+        var back = Assert.Single(Store.LoadTables().Sections, s => s.Name == "Ground");
+        Assert.Equal(new[] { 1, 2 }, back.Tables.Select(t => t.No));
+    }
 }
