@@ -10,8 +10,9 @@ public static class DemoData
 {
     public static RoomSection[] Rooms { get; } =
     {
-        Room("Ground Floor", 8),
-        Room("Terrace", 4),
+        Room("Ground Floor", 1, 8),
+        // Numbers go on from 101: the demo seed uses each table's number as its id.
+        Room("Terrace", 101, 4),
     };
 
     public static List<MenuCategory> Categories { get; } = new()
@@ -41,11 +42,11 @@ public static class DemoData
         "note_less_spicy", "note_extra_spicy", "note_no_onion", "note_no_garlic", "note_jain", "note_parcel",
     };
 
-    private static RoomSection Room(string name, int tables)
+    private static RoomSection Room(string name, int first, int tables)
     {
         var room = new RoomSection { Name = name };
-        for (var i = 1; i <= tables; i++)
-            room.Tables.Add(new FloorTable { Number = name == "Terrace" ? 100 + i : i, Seats = 4, Zone = name });
+        for (var i = 0; i < tables; i++)
+            room.Tables.Add(new FloorTable { Number = first + i, Seats = 4, Zone = name });
         return room;
     }
 
