@@ -214,8 +214,6 @@ public sealed partial class PosStore
             if (!store.HasSections() || !store.HasMenu())
             {
                 ApplyDemoSeed();
-                PersistTables();
-                PersistMenu();
                 SeedStockAndStaff();
             }
         }
@@ -231,8 +229,6 @@ public sealed partial class PosStore
         if (seed && (Rooms.Count == 0 || Menu.Count == 0))
         {
             ApplyDemoSeed();
-            PersistTables();
-            PersistMenu();
             ApplyTables(store.LoadTables());
             ApplyMenu(store.LoadMenu());
             FillIncomingFromDb();

@@ -40,7 +40,14 @@ public sealed partial class PosStore
         }
         catch (ApiException ex)
         {
-            NoteCloudFailure(ex);
+            // A 5xx (or the cloud lost while working offline) may have opened the order all the
+            // same: the table's open order is re-read and taken in instead of a second bill.
+            if (await RecoverOpefenbeTixsync(table, ex).ConfigureAwait(false) is { } recovered)
+            {
+                OrderDto accepted = recovered;
+                OnUi(() => accepted = AcceptServerKitchen(table, recovered, sendKot));
+                return accepted;
+            }
             // As for added items: a rejection, or the cloud lost while not working offline, stops here.
             if (ex.Status is > 0 and < 500 || ex.Status == 0 && !WorkingOffline) throw;
         }
@@ -135,19 +142,14 @@ public sealed partial class PosStore
 
     // ===== sections and tables ===================================================
 
-    /// <summary>Adds a section of <paramref name="count"/> tables, numbered from 1 or on from the highest number.</summary>
+    /// <summary>Adds a section of <paramref name="count"/> tables, numbered from 1 or on from the last section's highest number.</summary>
     public Task AddSectionAsync(string name, int count, int cols, bool continueNumbers)
     {
         name = (name ?? "").Trim();
         if (name.Length == 0) throw new InvalidOperationException(Loc.T("enter_section_name"));
         OnUi(() =>
         {
-            var first = continueNumbers ? Rooms.SelectMany(r => r.Tables).Select(t => t.Number).DefaultIfEmpty(0).Max() + 1 : 1;
-            var room = new RoomSection { Id = SqliteStore.Current.NextLocalId("sections"), Name = name, GridCols = Math.Max(1, cols) };
-            var tableId = SqliteStore.Current.NextLocalId("tables");
-            for (var i = 0; i < Math.Max(1, count); i++)
-                room.Tables.Add(new FloorTable { Id = tableId - i, Number = first + i, Seats = 4, Zone = name });
-            Rooms.Add(room);
+            AddLocalSection(name, count, cols, SectionStartNumber(continueNumbers));
             CommitFloor();
         });
         return Task.CompletedTask;

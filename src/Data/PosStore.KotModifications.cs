@@ -31,7 +31,7 @@ namespace evvoVik.Data
             if (lines.Count == 0)
                 throw new InvalidOperationException(Loc.T("no_items_on_order"));
 
-            SendKotTicket(order, lines, waitForPrint: false);
+            SendKotTicket(order, lines, printSlip: false);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace evvoVik.Data
                     forcedName = FindKotPrinter(printerGroup.Key)?.PrinterName ?? "";
                 try
                 {
-                    var printerName = PrintService.PrintKot(slice, 0, forcedName);
+                    var printerName = PrintService.PrintKot(slice, 0, forcedName, updated: true);
                     if (!string.IsNullOrWhiteSpace(printerName) &&
                         !printers.Contains(printerName, StringComparer.OrdinalIgnoreCase))
                         printers.Add(printerName);
@@ -368,7 +368,7 @@ namespace evvoVik.Data
             // A blank return from SendKotTicket means nothing was drafted, so no printed notice is
             // raised.
             var drafted = !string.IsNullOrWhiteSpace(SendKotTicket(order, held,
-                waitForPrint: false));
+                waitForPrint: true));
             if (drafted)
                 AppNotify.Printed(order, true);
 

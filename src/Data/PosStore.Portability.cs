@@ -256,8 +256,6 @@ public sealed partial class PosStore
         AppSettings.Pin = pin;
         if (applyMode) ApplyOutletRegistration(outlet);
         LaunchHint = null;
-        // A new sign-in restarts the drain loop for this restaurant.
-        StartOutboxLoop();
     }
 
     /// <summary>Owner chose mode and bill edit in the register screen; keep every setting locally.</summary>

@@ -93,7 +93,7 @@ public sealed partial class PosStore
         if (!await _refreshGate.WaitAsync(immediate ? Timeout.Infinite : 0).ConfigureAwait(false)) return;
         try
         {
-            var cloud = includeCloud && CloudSyncEnabled && !LocalOnly && SqliteStore.Current.HasClaimedRestaurant;
+            var cloud = includeCloud && CloudSyncEnabled && SqliteStore.Current.HasClaimedRestaurant;
             if (!cloud)
             {
                 OnUi(ReloadFromLocalDb);

@@ -155,8 +155,9 @@ public sealed partial class SqliteStore
     }
 
     /// <summary>Drop queued KOT / print / open-ticket replays for ONE bill.
-    /// The /orders path items and reopen bodies always carry the bill number, so
-    /// a substring match is safe for them. The per-order paths are matched by the
+    /// The /orders path items and reopen bodies always carry the bill number in
+    /// their "order_no" field, which is what is matched (a bare substring of a short
+    /// number would also hit another bill's date or price). The per-order paths are matched by the
     /// order id - otherwise a recovered reopen would queue forever and resurrect
     /// the bill it was meant to undo.</summary>
     public void DropPendingOrderReplay(int orderId, string orderNo)
@@ -182,7 +183,7 @@ WHERE COALESCE(status, 'PENDING') IN ('PENDING', 'SENDING')
                 ("$items", "/orders/" + orderId + "/items"),
                 ("$reopen", "/orders/" + orderId + "/reopen"),
                 ("$print", "/orders/" + orderId + "/print"),
-                ("$no", no), ("$needle", no.Length == 0 ? "" : "%" + no + "%"));
+                ("$no", no), ("$needle", no.Length == 0 ? "" : "%\"order_no\":\"" + no + "\"%"));
         }
     }
 

@@ -74,7 +74,7 @@ public partial class PointOfSaleView : UserControl
                         AppAlert.Show(Loc.T("add_items_first"), "Evvovik");
                         return;
                     }
-                    var handed = await PosStore.Current.SendKitchenAsync(_table, [.. _cart], mode);
+                    var handed = await PosStore.Current.SendKitchenAsync(_table, [.. _cart], mode, false);
                     ApplyOrderState(handed);
                 }
                 else
@@ -89,7 +89,7 @@ public partial class PointOfSaleView : UserControl
                     // was.
                     if (newLines.Count > 0)
                     {
-                        var added = await PosStore.Current.AddItemsAsync(_table, newLines);
+                        var added = await PosStore.Current.AddItemsAsync(_table, newLines, false);
                         ApplyOrderState(added);
                     }
                 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using evvoVik.Bridge;
 using evvoVik.Data;
 using Xunit;
@@ -55,6 +56,23 @@ public class SqliteStoreTests
 
         Store.AckOutbox(row.Id);
         Assert.DoesNotContain(Store.PeekOutbox(), r => r.Idempotency == key);
+    }
+
+    // Paying a bill drops that bill's queued replays only: bill 1's create holds a "2" in its date.
+    [Fact]
+    public void PayingOneBill_KeepsAnotherBillsQueuedCreate()
+    {
+        string Create(string no) => JsonSerializer.Serialize(
+            new CreateOrderPayload { OrderNo = no, Type = "dine_in", OpenedAt = "2026-12-02 12:20:00" });
+        var (one, two) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"));
+        Store.Enqueue("POST", "/orders", Create("1"), one);
+        Store.Enqueue("POST", "/orders", Create("2"), two);
+
+        Store.DropPendingOrderReplay(-902, "2");
+
+        var queued = Store.PeekOutbox().Select(r => r.Idempotency).ToList();
+        Assert.Contains(one, queued);
+        Assert.DoesNotContain(two, queued);
     }
 
     [Fact]
