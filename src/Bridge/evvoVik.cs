@@ -106,8 +106,8 @@ public static class WaitlistIngest
                 {
                     name = e.Name ?? "",
                     mobile = e.Mobile ?? "",
-                    partySize = e.PartySize,
-                    clientId = cid
+                    party_size = e.PartySize,
+                    client_id = cid
                 });
                 using var doc = JsonDocument.Parse(json);
                 PosStore.Current.CreateWaitlist(doc.RootElement.Clone());

@@ -212,7 +212,7 @@ public static class LanShare
                 ignore_availability = true,
                 external_reference = order.OrderNo,
                 table_no = order.TableNo ?? 0,
-                order_type = string.IsNullOrWhiteSpace(order.Type) ? "dine_in" : order.Type,
+                type = string.IsNullOrWhiteSpace(order.Type) ? "dine_in" : order.Type,
                 channel = string.IsNullOrWhiteSpace(order.Channel) ? "pos" : order.Channel,
                 status = string.IsNullOrWhiteSpace(order.Status) ? "running" : order.Status,
                 opened_at = order.OpenedAt,
@@ -237,7 +237,8 @@ public static class LanShare
             if (!res.IsSuccessStatusCode) continue;
             var accepted = JsonSerializer.Deserialize<OrderDto>(
                 await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false), Json);
-            if (accepted is not null && accepted.Id != 0)
+            // Only a cloud id (positive) is adopted: the admin's own local ids are negative.
+            if (accepted is not null && accepted.Id > 0)
                 SqliteStore.Current.AdoptCloudOrderId(order.Id, accepted);
         }
     }

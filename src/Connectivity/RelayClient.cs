@@ -82,18 +82,18 @@ public sealed class RelayClient
         cts.Cancel();
     }
 
-    /// <summary>Sends an event to the relay while connected; otherwise it is dropped.</summary>
+    /// <summary>Sends an event to every device on the LAN relay, and to the cloud relay while connected.</summary>
     public void PublishEvent(string name, object payload)
     {
-        if (!IsConnected) return;
         var message = new
         {
             type = "event",
             operation = name,
-            deviceId = SqliteStore.Current.ServerDeviceId,
+            device_id = SqliteStore.Current.ServerDeviceId,
             payload
         };
-        _ = SendSafeAsync(message);
+        LanRelaySession.Broadcast(message);
+        if (IsConnected) _ = SendSafeAsync(message);
     }
 
     private async Task RunAsync(CancellationToken ct)

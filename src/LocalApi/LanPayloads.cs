@@ -1,67 +1,69 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace evvoVik.LocalApi;
 
-// Bodies of the LAN API. The LAN side reads and writes camelCase JSON (see the options of
-// LocalApiHost, LanOperations and LanRelaySession), so these carry no names of their own.
+// Bodies of the LAN API. Their fields are snake_case, under the names the HTTP side reads
+// (LocalApiHost.ReadEnvelope, LanOperations' payload fields), so /relay and the cloud relay
+// read the same names.
 
 /// <summary>One LAN request or event: what to do, for whom, and its payload.</summary>
 public sealed class LanEnvelope
 {
-    public string? Type { get; set; }
-    public string? Operation { get; set; }
-    public string? RequestId { get; set; }
-    public string? DeviceId { get; set; }
-    public string? IdempotencyKey { get; set; }
-    public JsonElement? Payload { get; set; }
+    [JsonPropertyName("type")] public string? Type { get; set; }
+    [JsonPropertyName("operation")] public string? Operation { get; set; }
+    [JsonPropertyName("request_id")] public string? RequestId { get; set; }
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
+    [JsonPropertyName("idempotency_key")] public string? IdempotencyKey { get; set; }
+    [JsonPropertyName("payload")] public JsonElement? Payload { get; set; }
 }
 
 /// <summary>The menu rows a device already holds, by id.</summary>
 public sealed class MenuSyncPayload
 {
-    public List<int> CategoryIds { get; set; } = new();
-    public List<int> ItemIds { get; set; } = new();
+    [JsonPropertyName("category_ids")] public List<int> CategoryIds { get; set; } = new();
+    [JsonPropertyName("item_ids")] public List<int> ItemIds { get; set; } = new();
 }
 
 /// <summary>The menu rows a device took in, and the deletions it applied.</summary>
 public sealed class MenuAckPayload
 {
-    public List<int> CategoryIds { get; set; } = new();
-    public List<int> ItemIds { get; set; } = new();
-    public List<int> DeleteCategories { get; set; } = new();
-    public List<int> DeleteItems { get; set; } = new();
+    [JsonPropertyName("category_ids")] public List<int> CategoryIds { get; set; } = new();
+    [JsonPropertyName("item_ids")] public List<int> ItemIds { get; set; } = new();
+    [JsonPropertyName("delete_categories")] public List<int> DeleteCategories { get; set; } = new();
+    [JsonPropertyName("delete_items")] public List<int> DeleteItems { get; set; } = new();
 }
 
 public sealed class OwnerLoginPayload
 {
-    public string? OutletCode { get; set; }
-    public string? Code { get; set; }
-    public string? Password { get; set; }
-    public string? Pin { get; set; }
-    public string? CloudToken { get; set; }
-    public string Name { get; set; } = "";
-    public string? DeviceId { get; set; }
+    [JsonPropertyName("outlet_code")] public string? OutletCode { get; set; }
+    [JsonPropertyName("code")] public string? Code { get; set; }
+    [JsonPropertyName("password")] public string? Password { get; set; }
+    [JsonPropertyName("pin")] public string? Pin { get; set; }
+    [JsonPropertyName("cloud_token")] public string? CloudToken { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
 }
 
 public sealed class PairPayload
 {
-    public string Code { get; set; } = "";
-    public string Name { get; set; } = "";
-    public string? DeviceId { get; set; }
-    public int? EmployeeId { get; set; }
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
+    [JsonPropertyName("employee_id")] public int? EmployeeId { get; set; }
 }
 
 public sealed class PinLoginPayload
 {
-    public string Pin { get; set; } = "";
-    public string Name { get; set; } = "";
-    public string? DeviceId { get; set; }
+    [JsonPropertyName("pin")] public string Pin { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
 }
 
 public sealed class StaffLoginPayload
 {
-    public string Username { get; set; } = "";
-    public string Password { get; set; } = "";
-    public string Name { get; set; } = "";
-    public string? DeviceId { get; set; }
+    [JsonPropertyName("username")] public string Username { get; set; } = "";
+    [JsonPropertyName("password")] public string Password { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
 }

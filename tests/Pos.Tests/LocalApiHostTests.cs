@@ -1,6 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
+using evvoVik.Connectivity;
+using evvoVik.Data;
 using evvoVik.LocalApi;
 using Xunit;
 
@@ -60,5 +64,40 @@ public class LocalApiHostTests : IAsyncLifetime
         Assert.True(tables.GetProperty("data").TryGetProperty("sections", out _));
         var menu = JsonSerializer.SerializeToElement(LanOperations.Dispatch("menu.list", null, null, "r2", pair.DeviceId));
         Assert.True(menu.GetProperty("data").TryGetProperty("items", out _));
+    }
+
+    private static async Task<JsonElement> ReceiveAsync(WebSocket socket)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var buffer = new byte[64 * 1024];
+        var result = await socket.ReceiveAsync(buffer, cts.Token);
+        return JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count)).RootElement;
+    }
+
+    // A paired device on /relay sends the HTTP side's snake_case envelope, and hears every event
+    // the program publishes while the cloud relay is not connected.
+    [Fact]
+    public async Task Relay_AnswersTheSnakeCaseEnvelope_AndCarriesPublishedEvents()
+    {
+        var store = TempDataRoot.Store;
+        var pair = store.PairDevice(store.GetPairingCode().Item1, "Waiter tablet", "tab-1");
+        // The token check tells the screens a captain was seen through the WPF dispatcher; held off here.
+        Private.Set(typeof(PosStore), PosStore.Current, "_lastPresenceRaise", DateTime.MaxValue);
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("X-Device-Token", pair.Token);
+        await socket.ConnectAsync(new Uri(_base.Replace("http://", "ws://").Replace("/api/v1", "/relay")), CancellationToken.None);
+        Assert.Equal("hello", (await ReceiveAsync(socket)).GetProperty("type").GetString());
+
+        var request = """{"type":"request","operation":"tables.list","request_id":"r-9","device_id":"tab-1"}""";
+        await socket.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, CancellationToken.None);
+        var reply = await ReceiveAsync(socket);
+        Assert.Equal(("r-9", true), (reply.GetProperty("id").GetString(), reply.GetProperty("ok").GetBoolean()));
+
+        Assert.False(RelayClient.Current.IsConnected);
+        RelayClient.Current.PublishEvent("menu.updated", new { items = 2 });
+        var evt = await ReceiveAsync(socket);
+        Assert.Equal(("event", "menu.updated", store.ServerDeviceId, 2), (evt.GetProperty("type").GetString(),
+            evt.GetProperty("operation").GetString(), evt.GetProperty("device_id").GetString(),
+            evt.GetProperty("payload").GetProperty("items").GetInt32()));
     }
 }

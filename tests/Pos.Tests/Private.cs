@@ -11,4 +11,8 @@ internal static class Private
             ?? throw new MissingMethodException(type.Name, name);
         return method.Invoke(target, args);
     }
+
+    public static void Set(Type type, object? target, string name, object? value) =>
+        (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+            ?? throw new MissingFieldException(type.Name, name)).SetValue(target, value);
 }

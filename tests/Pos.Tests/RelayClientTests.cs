@@ -72,14 +72,14 @@ public class RelayClientTests : IAsyncLifetime
         Assert.True(RelayClient.Current.IsConnected);
         Assert.Equal("connected", RelayClient.Current.Status);
 
-        var request = """{"type":"request","operation":"tables.list","requestId":"r-7"}""";
+        var request = """{"type":"request","operation":"tables.list","request_id":"r-7"}""";
         await peer.Socket.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, CancellationToken.None);
         var reply = await ReceiveAsync(peer.Socket);
         Assert.Equal("r-7", reply.GetProperty("id").GetString());
         Assert.True(reply.GetProperty("ok").GetBoolean());
         Assert.True(reply.GetProperty("data").TryGetProperty("sections", out _));
 
-        var unknown = """{"operation":"no.such.thing","requestId":"r-8"}""";
+        var unknown = """{"operation":"no.such.thing","request_id":"r-8"}""";
         await peer.Socket.SendAsync(Encoding.UTF8.GetBytes(unknown), WebSocketMessageType.Text, true, CancellationToken.None);
         var failed = await ReceiveAsync(peer.Socket);
         Assert.Equal(("r-8", false), (failed.GetProperty("id").GetString(), failed.GetProperty("ok").GetBoolean()));

@@ -186,10 +186,13 @@ public class SqliteStoreTests
         menu.Categories.Add(new MenuCategoryDto { Id = "drinks", DbId = 7, Name = "Beverages" });
         menu.Items.Add(new MenuItemDto { Id = 71, Cat = "drinks", CategoryId = 7, Name = "Lassi", Price = 70m,
             Variants = { new MenuVariantDto { Code = "large", Name = "Large", Price = 90m } } });
+        // Switched off as the menu screen's switch does (PersistMenu sets IsActive).
+        menu.Items.Add(new MenuItemDto { Id = 72, Cat = "drinks", CategoryId = 7, Name = "Soda", Price = 40m, IsActive = false });
         Store.SaveMenu(menu);
         var item = Assert.Single(Store.LoadMenu().Items, i => i.Id == 71);
         Assert.Equal(("Lassi", 70m, "drinks"), (item.Name, item.Price, item.Cat));
         Assert.Equal(90m, Assert.Single(item.Variants).Price);
+        Assert.False(Assert.Single(Store.LoadMenu().Items, i => i.Id == 72).Active);
 
         var floor = new TablesResponse();
         var section = new TableSectionDto { Id = 1, Name = "Ground", GridCols = 4 };
