@@ -66,14 +66,6 @@ public class LocalApiHostTests : IAsyncLifetime
         Assert.True(menu.GetProperty("data").TryGetProperty("items", out _));
     }
 
-    private static async Task<JsonElement> ReceiveAsync(WebSocket socket)
-    {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var buffer = new byte[64 * 1024];
-        var result = await socket.ReceiveAsync(buffer, cts.Token);
-        return JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, result.Count)).RootElement;
-    }
-
     // A paired device on /relay sends the HTTP side's snake_case envelope, and hears every event
     // the program publishes while the cloud relay is not connected.
     [Fact]
@@ -86,16 +78,16 @@ public class LocalApiHostTests : IAsyncLifetime
         using var socket = new ClientWebSocket();
         socket.Options.SetRequestHeader("X-Device-Token", pair.Token);
         await socket.ConnectAsync(new Uri(_base.Replace("http://", "ws://").Replace("/api/v1", "/relay")), CancellationToken.None);
-        Assert.Equal("hello", (await ReceiveAsync(socket)).GetProperty("type").GetString());
+        Assert.Equal("hello", (await RelayClientTests.ReceiveAsync(socket)).GetProperty("type").GetString());
 
         var request = """{"type":"request","operation":"tables.list","request_id":"r-9","device_id":"tab-1"}""";
         await socket.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, CancellationToken.None);
-        var reply = await ReceiveAsync(socket);
+        var reply = await RelayClientTests.ReceiveAsync(socket);
         Assert.Equal(("r-9", true), (reply.GetProperty("id").GetString(), reply.GetProperty("ok").GetBoolean()));
 
         Assert.False(RelayClient.Current.IsConnected);
         RelayClient.Current.PublishEvent("menu.updated", new { items = 2 });
-        var evt = await ReceiveAsync(socket);
+        var evt = await RelayClientTests.ReceiveAsync(socket);
         Assert.Equal(("event", "menu.updated", store.ServerDeviceId, 2), (evt.GetProperty("type").GetString(),
             evt.GetProperty("operation").GetString(), evt.GetProperty("device_id").GetString(),
             evt.GetProperty("payload").GetProperty("items").GetInt32()));

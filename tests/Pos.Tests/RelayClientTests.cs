@@ -49,7 +49,7 @@ public class RelayClientTests : IAsyncLifetime
         return await _peers.Reader.ReadAsync(cts.Token);
     }
 
-    private static async Task<JsonElement> ReceiveAsync(WebSocket socket)
+    internal static async Task<JsonElement> ReceiveAsync(WebSocket socket)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var buffer = new byte[64 * 1024];
