@@ -20,7 +20,8 @@ public static class BackupCloseWindow
         if (answer != MessageBoxResult.Yes) return false;
         try
         {
-            store.WriteChosenRestaurantBackup(file);
+            // The full copy, which the restore offer after sign-in lists from this folder and opens live.
+            store.WriteRestaurantBackup(Path.GetDirectoryName(file)!);
             return true;
         }
         catch (Exception ex)

@@ -167,15 +167,21 @@ public class SqliteStoreTests
     {
         var order = NewOrder(table: 9);
         var folder = TempDataRoot.NewFolder("pos-backup");
-        Store.WriteRestaurantBackup(folder);
-        var backup = Assert.Single(Store.ListBackups(folder));
+        // The close backup (BackupCloseWindow): the full copy, into the folder of the file it offers.
+        Store.RememberChosenBackup(Path.Combine(folder, "chosen.db"));
+        Store.WriteRestaurantBackup(Path.GetDirectoryName(Store.BackupFileOrDefault())!);
+        var backup = Assert.Single(Store.ListBackups(Store.BackupFolderOrDefault()));
         Assert.Equal("TST01", backup.Code);
 
-        // A change made after the backup is gone once the backup is restored.
+        // Settings → Import of another data file of the restaurant runs to its end.
+        Store.ImportRestaurantRecords(backup.Path);
+
+        // A change made after the backup is gone once the restore offer opens it live, and the store works on.
         var later = NewOrder(table: 10);
-        Store.RestoreBackup(backup.Path);
+        Store.OpenDataFile(backup.Path);
         Assert.NotNull(Store.LoadOrder(order.Id));
         Assert.Null(Store.LoadOrder(later.Id));
+        Assert.NotNull(Store.LoadOrder(NewOrder(table: 11).Id));
     }
 
     // What the start loads for the screens (PosStore.Initialize runs on the WPF dispatcher).
