@@ -22,7 +22,7 @@ public sealed class BookLookup : Grid
     readonly Border _shell;
     readonly Border _card;
     StackPanel _kinds;
-    string _taxKind;
+    string _taxKind = "Default";
     readonly Popup _popup;
     readonly ScrollViewer _scroll;
     readonly StackPanel _list;
@@ -55,6 +55,46 @@ public sealed class BookLookup : Grid
     public Func<IEnumerable<string>> LoadChoices { get; set; }
     public event EventHandler Accepted;
     public event Action<string> AccountAdded;
+
+    public BookLookup()
+    {
+        var line = new SolidColorBrush(Color.FromRgb(209, 213, 219));
+        _box = new TextBox
+        {
+            BorderThickness = new Thickness(0), Background = Brushes.Transparent,
+            Padding = new Thickness(8, 4, 8, 4), FontSize = 13.5,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        // Preview, so arrows and Enter reach the list before the text box moves its caret.
+        _box.PreviewKeyDown += OnKey;
+        _box.TextChanged += OnTextChanged;
+        _box.GotKeyboardFocus += OnGotFocus;
+        _box.LostKeyboardFocus += OnLostFocus;
+        _shell = new Border
+        {
+            Child = _box, Background = Brushes.White, BorderBrush = line,
+            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), MinHeight = 36
+        };
+        _list = new StackPanel();
+        _scroll = new ScrollViewer
+        {
+            Content = _list, MaxHeight = 280,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+        _card = new Border
+        {
+            Child = _scroll, Background = Brushes.White, BorderBrush = line,
+            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8)
+        };
+        // The field's focus handlers open and close the list, so the popup does not close itself.
+        _popup = new Popup
+        {
+            Child = _card, PlacementTarget = _shell, Placement = PlacementMode.Bottom,
+            StaysOpen = true, AllowsTransparency = true
+        };
+        Children.Add(_shell);
+        Children.Add(_popup);
+    }
 
     /// <summary>
     /// Text of the pinned bottom row of the open list. Clicking it swaps the row for a
