@@ -42,6 +42,8 @@ public sealed partial class PosStore
                 HalfFull = i.HalfFull,
                 HalfLabel = string.IsNullOrWhiteSpace(i.HalfLabel) ? "Half" : i.HalfLabel,
                 FullLabel = string.IsNullOrWhiteSpace(i.FullLabel) ? "Full" : i.FullLabel,
+                LooseOn = i.LooseOn,
+                LoosePrice = i.LoosePrice,
                 ShowLoose = i.ShowLoose,
                 LooseLabel = string.IsNullOrWhiteSpace(i.LooseLabel) ? "Loose" : i.LooseLabel,
                 LooseRate = i.LooseRate,

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using evvoVik.Bridge;
 using evvoVik.Data;
 using evvoVik.Models;
 using Microsoft.Win32;
@@ -16,15 +17,33 @@ namespace evvoVik.Views;
 public partial class MenuView : UserControl
 {
     private readonly ObservableCollection<VariantDraft> _variants = new();
+    private readonly ObservableCollection<string> _liveParts = new();
+    private readonly ObservableCollection<MenuComboPartDto> _comboParts = new();
     private MenuItemModel? _editing;
+    private (bool Track, string Qty, bool Auto) _stockShown;
     private bool _binding;
+    /// <summary>The picker's first entry: every menu side by side, each row naming its menu.</summary>
+    private static readonly MenuGroupDto AllMenus = new() { Name = "All menus" };
+    /// <summary>The one unnamed menu of an outlet that has no menu groups.</summary>
+    private static readonly MenuGroupDto OnlyMenu = new();
 
     public MenuView()
     {
         InitializeComponent();
         VariantList.ItemsSource = _variants;
+        LivePartList.ItemsSource = _liveParts;
+        ComboPartList.ItemsSource = _comboParts;
         Loaded += (_, _) => ReloadFromStore();
     }
+
+    /// <summary>The menu group picked above the lists, or null for all of them.</summary>
+    private MenuGroupDto? PickedMenu => MenuPick.SelectedItem is MenuGroupDto g && !ReferenceEquals(g, AllMenus) ? g : null;
+
+    /// <summary>The menu whose description language the picker sets: the picked group, or the only menu.</summary>
+    private MenuGroupDto? LangMenu => PosStore.Current.MenuGroups.Count == 0 ? OnlyMenu : PickedMenu;
+
+    private static MenuCategory? CategoryOf(MenuItemModel item) => PosStore.Current.Categories
+        .FirstOrDefault(c => c.Id != "all" && (c.Id == item.CategoryId || c.DbId != 0 && c.DbId == item.CategoryDbId));
 
     /// <summary>Rebinds the categories and items from the store, keeping the category picked.</summary>
     public void ReloadFromStore()
@@ -33,10 +52,22 @@ public partial class MenuView : UserControl
         _binding = true;
         try
         {
-            var categories = PosStore.Current.Categories.ToList();
+            var groups = PosStore.Current.MenuGroups;
+            var pickedMenu = PickedMenu;
+            MenuPick.Visibility = groups.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            MenuPick.ItemsSource = groups.Count == 0 ? null : new[] { AllMenus }.Concat(groups).ToList();
+            MenuPick.SelectedItem = groups.Count == 0 ? null
+                : groups.FirstOrDefault(g => pickedMenu != null && PosStore.SameMenu(g, pickedMenu.Id, pickedMenu.Name)) ?? AllMenus;
+            var menu = PickedMenu;
+            var categories = PosStore.Current.Categories
+                .Where(c => c.Id == "all" || menu is null || PosStore.SameMenu(c, menu.Id, menu.Name)).ToList();
             CategoryList.ItemsSource = categories;
             CategoryList.SelectedItem = categories.FirstOrDefault(c => c.Id == picked) ?? categories.FirstOrDefault();
             ItemCategory.ItemsSource = categories.Where(c => c.Id != "all").ToList();
+            CategoryPrinter.ItemsSource = new[] { new KotPrinterDto { Name = "Main KOT printer" } }
+                .Concat(PosStore.Current.ListKotPrinters()).ToList();
+            CategoryPrinter.SelectedValue = (CategoryList.SelectedItem as MenuCategory)?.KotPrinterId ?? 0;
+            BindLangModes();
         }
         finally
         {
@@ -45,22 +76,71 @@ public partial class MenuView : UserControl
         BindItems();
     }
 
+    /// <summary>The description-language choices of the menu: automatic, or one of the languages it has text in.</summary>
+    private void BindLangModes()
+    {
+        var menu = LangMenu;
+        LangModePick.IsEnabled = menu is not null;
+        if (menu is null)
+        {
+            LangModePick.ItemsSource = null;
+            return;
+        }
+        var mode = PosStore.NormalizeLangMode(
+            PosStore.Current.MenuGroups.FirstOrDefault(g => PosStore.SameMenu(g, menu.Id, menu.Name))?.LangMode
+            ?? PosStore.Current.Categories.FirstOrDefault(c => c.Id != "all" && PosStore.SameMenu(c, menu.Id, menu.Name))?.LangMode);
+        LangModePick.ItemsSource = new[] { "auto" }.Concat(PosStore.Current.MenuLanguages(menu.Id, menu.Name))
+            .Append(mode).Distinct().ToList();
+        LangModePick.SelectedItem = mode;
+    }
+
     private void BindItems()
     {
         var category = CategoryList.SelectedItem as MenuCategory;
         var query = SearchBox.Text.Trim();
         var diets = ReadMap("menu_diet");
+        var menu = PickedMenu;
+        // The consolidated view: several menus side by side, so each row names its menu.
+        var consolidated = menu is null && PosStore.Current.MenuGroups.Count > 0;
+        MenuColumn.Visibility = consolidated ? Visibility.Visible : Visibility.Collapsed;
         ItemGrid.ItemsSource = PosStore.Current.Menu
             .Where(item => category is null || category.Id == "all" || item.CategoryId == category.Id
                            || category.DbId != 0 && item.CategoryDbId == category.DbId)
+            .Where(item => menu is null || CategoryOf(item) is { } c && PosStore.SameMenu(c, menu.Id, menu.Name))
             .Where(item => query.Length == 0 || item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || item.MatchesCode(query))
-            .Select(item => new MenuRow(item, item == _editing, diets.GetValueOrDefault(item.BaseName, item.Diet)))
+            .Select(item => new MenuRow(item, item == _editing, diets.GetValueOrDefault(item.BaseName, item.Diet),
+                consolidated ? CategoryOf(item)?.MenuName ?? "" : ""))
             .ToList();
     }
 
     private void Category_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (!_binding) BindItems();
+        if (_binding) return;
+        _binding = true;
+        CategoryPrinter.SelectedValue = (CategoryList.SelectedItem as MenuCategory)?.KotPrinterId ?? 0;
+        _binding = false;
+        BindItems();
+    }
+
+    private void MenuPick_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_binding) ReloadFromStore();
+    }
+
+    private async void LangMode_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_binding || LangMenu is not { } menu || LangModePick.SelectedItem is not string mode) return;
+        try { await PosStore.Current.SetMenuLangModeAsync(menu.Id, menu.Name, mode); }
+        catch (Exception ex) { AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning); }
+        BindItems();
+    }
+
+    private async void CategoryPrinter_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_binding || CategoryList.SelectedItem is not MenuCategory { Id: not "all" } category
+            || CategoryPrinter.SelectedValue is not int printerId || printerId == category.KotPrinterId) return;
+        try { await PosStore.Current.SetCategoryKotPrinterAsync(category.DbId, printerId); }
+        catch (Exception ex) { AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private void Search_Changed(object sender, TextChangedEventArgs e) => BindItems();
@@ -85,8 +165,34 @@ public partial class MenuView : UserControl
         _variants.Clear();
         foreach (var variant in item.Variants)
             _variants.Add(new VariantDraft { Label = variant.Name, Price = variant.Price.ToString("0.##", CultureInfo.InvariantCulture) });
-        FavoriteBtn.Visibility = DeleteItemBtn.Visibility = Visibility.Visible;
+        ShowLoose(item.LooseOn, item.LooseUnit, item.LoosePrice);
+        ItemCodeBox.Text = item.CodeText;
+        var stock = SqliteStore.Current.LoadMenuStock(item.Id, ItemName.Text);
+        ItemStockTrack.IsChecked = stock is not null;
+        ItemStockQty.Text = stock?.Qty.ToString("0.###", CultureInfo.InvariantCulture) ?? "";
+        ItemStockAuto.IsChecked = stock?.Auto == true;
+        _stockShown = StockShown();
+        ItemLive.IsChecked = item.IsLive;
+        _liveParts.Clear();
+        foreach (var part in item.LiveParts) _liveParts.Add(part.Name);
+        ItemLiveCombo.IsChecked = item.IsLiveCombo;
+        _comboParts.Clear();
+        foreach (var part in item.Combo) _comboParts.Add(new MenuComboPartDto { Id = part.Id, Qty = part.Qty, Name = part.Name });
+        // Parts are plain items: not the item itself and not another combo.
+        ComboPartPick.ItemsSource = PosStore.Current.Menu.Where(m => m.Id != item.Id && !m.IsCombo).ToList();
+        FavoriteBtn.Visibility = DeleteItemBtn.Visibility = SavedItemFields.Visibility = Visibility.Visible;
         EditorWarn.Visibility = Visibility.Collapsed;
+    }
+
+    private (bool, string, bool) StockShown() =>
+        (ItemStockTrack.IsChecked == true, ItemStockQty.Text.Trim(), ItemStockAuto.IsChecked == true);
+
+    private void ShowLoose(bool on, string? unit, decimal price)
+    {
+        ItemLoose.IsChecked = on;
+        ItemLooseUnit.SelectedItem = ItemLooseUnit.Items.OfType<ComboBoxItem>()
+            .FirstOrDefault(i => (string)i.Content == LooseSale.Norm(unit));
+        ItemLoosePrice.Text = price > 0 ? price.ToString("0.##", CultureInfo.InvariantCulture) : "";
     }
 
     private void AddItem_Click(object sender, RoutedEventArgs e)
@@ -100,7 +206,8 @@ public partial class MenuView : UserControl
         ItemDiet.SelectedIndex = 0;
         ItemCategory.SelectedItem = CategoryList.SelectedItem is MenuCategory { Id: not "all" } picked ? picked : null;
         _variants.Clear();
-        FavoriteBtn.Visibility = DeleteItemBtn.Visibility = Visibility.Collapsed;
+        ShowLoose(false, null, 0);
+        FavoriteBtn.Visibility = DeleteItemBtn.Visibility = SavedItemFields.Visibility = Visibility.Collapsed;
         EditorWarn.Visibility = Visibility.Collapsed;
         ItemName.Focus();
     }
@@ -110,6 +217,32 @@ public partial class MenuView : UserControl
     private void RemoveVariant_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is VariantDraft draft) _variants.Remove(draft);
+    }
+
+    private void AddLivePart_Click(object sender, RoutedEventArgs e)
+    {
+        var name = LivePartBox.Text.Trim();
+        if (name.Length == 0) return;
+        _liveParts.Add(name);
+        LivePartBox.Text = "";
+    }
+
+    private void RemoveLivePart_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is string part) _liveParts.Remove(part);
+    }
+
+    private void AddComboPart_Click(object sender, RoutedEventArgs e)
+    {
+        if (ComboPartPick.SelectedItem is not MenuItemModel part) return;
+        if (!int.TryParse(ComboPartQty.Text.Trim(), out var qty) || qty < 1) qty = 1;
+        _comboParts.Add(new MenuComboPartDto { Id = part.Id, Qty = qty, Name = part.Name });
+        ComboPartQty.Text = "1";
+    }
+
+    private void RemoveComboPart_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is MenuComboPartDto part) _comboParts.Remove(part);
     }
 
     private async void SaveItem_Click(object sender, RoutedEventArgs e)
@@ -131,11 +264,19 @@ public partial class MenuView : UserControl
             variants.Add(new MenuVariant { Id = draft.Label.Trim().ToLowerInvariant(), Name = draft.Label.Trim(), Price = variantPrice });
         }
         var category = ItemCategory.SelectedItem as MenuCategory;
+        var looseOn = ItemLoose.IsChecked == true;
+        var looseUnit = (ItemLooseUnit.SelectedItem as ComboBoxItem)?.Content as string;
+        var loosePrice = 0m;
+        if (looseOn && looseUnit is null || ItemLoosePrice.Text.Trim().Length > 0 && !TryMoney(ItemLoosePrice.Text, out loosePrice))
+        {
+            Warn(Loc.T("menu_item_need"));
+            return;
+        }
         try
         {
             if (_editing is null)
             {
-                await PosStore.Current.CreateItemAsync(category?.DbId ?? 0, name, price, variants);
+                await PosStore.Current.CreateItemAsync(category?.DbId ?? 0, name, price, variants, looseOn, looseUnit, loosePrice);
             }
             else
             {
@@ -152,7 +293,22 @@ public partial class MenuView : UserControl
                     item.CategoryDbId = category.DbId;
                     item.CategoryName = category.Name;
                 }
+                if (int.TryParse(ItemCodeBox.Text.Trim(), out var code)) PosStore.Current.ExchangeMenuCode(item, code);
+                item.LooseOn = looseOn;
+                item.LooseUnit = looseOn ? LooseSale.Norm(looseUnit) : "";
+                item.LoosePrice = loosePrice;
+                SqliteStore.Current.SaveLooseSale(item.Id, looseOn, looseUnit, loosePrice);
+                PosStore.Current.StoreItemCombo(item.Id, _comboParts.ToList());
+                PosStore.Current.StoreLiveItem(item.Id, ItemLive.IsChecked == true, _liveParts.Select(n => new LivePart { Name = n }).ToList());
+                PosStore.Current.StoreLiveCombo(item.Id, ItemLiveCombo.IsChecked == true);
                 await PosStore.Current.UpdateItemAsync(item);
+                // Stock is written only when its fields changed: each write is a "set" move in the stock history.
+                if (StockShown() != _stockShown)
+                {
+                    decimal.TryParse(ItemStockQty.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var stockQty);
+                    PosStore.Current.SaveMenuStock(item.Id, name, Math.Max(0, stockQty), ItemStockTrack.IsChecked == true,
+                        ItemStockAuto.IsChecked == true);
+                }
             }
             SaveMeta(name);
             ReloadFromStore();
@@ -196,7 +352,9 @@ public partial class MenuView : UserControl
         if (name.Length == 0) return;
         try
         {
-            await PosStore.Current.CreateCategoryAsync(name);
+            var menu = PickedMenu;
+            await PosStore.Current.CreateCategoryAsync(name, menu?.Id ?? 0, menu?.Name ?? "",
+                CategoryPrinter.SelectedValue as int? ?? 0);
             NewCategoryBox.Text = "";
         }
         catch (Exception ex) { AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning); }

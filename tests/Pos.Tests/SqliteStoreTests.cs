@@ -184,6 +184,24 @@ public class SqliteStoreTests
         Assert.NotNull(Store.LoadOrder(NewOrder(table: 11).Id));
     }
 
+    // The menu screen's loose sale: the unit is kept in its canonical form; switching it off
+    // clears the unit and keeps the price.
+    [Fact]
+    public void LooseSale_SavedOnAMenuItem()
+    {
+        var menu = new MenuResponse();
+        menu.Categories.Add(new MenuCategoryDto { Id = "dry", DbId = 8, Name = "Dry fruits" });
+        menu.Items.Add(new MenuItemDto { Id = 81, Cat = "dry", CategoryId = 8, Name = "Cashew", Price = 90m });
+        Store.SaveMenu(menu);
+        MenuItemDto Cashew() => Store.LoadMenu().Items.Single(i => i.Id == 81);
+
+        Store.SaveLooseSale(81, true, "kgs", 1200m);
+        Assert.Equal((true, "KG", 1200m), (Cashew().LooseOn, Cashew().LooseUnit, Cashew().LoosePrice));
+
+        Store.SaveLooseSale(81, false, "KG", 1200m);
+        Assert.Equal((false, "", 1200m), (Cashew().LooseOn, Cashew().LooseUnit, Cashew().LoosePrice));
+    }
+
     // What the start loads for the screens (PosStore.Initialize runs on the WPF dispatcher).
     [Fact]
     public void MenuAndFloor_SavedAndLoadedBack()
