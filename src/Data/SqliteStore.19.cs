@@ -432,8 +432,8 @@ WHERE group_name = $g AND name IN ('Dairy', 'Colddrinks')", ("$g", "Various Expe
             var names = string.Join(", ", columns.Select(Quote));
             var updates = columns.Where(column => !column.Equals("id", StringComparison.OrdinalIgnoreCase))
                 .Select(column => Quote(column) + " = excluded." + Quote(column)).ToList();
+            // SQLite reads an upsert after INSERT … SELECT only when the SELECT has a WHERE.
             var sql = "INSERT INTO " + Quote("users") + " (" + names + ") SELECT " + names + " FROM incoming." + Quote("users") + " WHERE true";
-            // (SQLite reads an upsert after INSERT … SELECT only when the SELECT has a WHERE.)
             // When id is the only shared column, existing captains are kept as they are and only
             // new ids are added.
             sql += updates.Count == 0 ? " ON CONFLICT(id) DO NOTHING" : " ON CONFLICT(id) DO UPDATE SET " + string.Join(", ", updates);
