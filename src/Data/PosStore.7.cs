@@ -29,7 +29,8 @@ public sealed partial class PosStore
             {
                 Id = i.Id,
                 Code = i.Code,
-                Name = i.Name,
+                Name = string.IsNullOrWhiteSpace(i.BaseName) ? i.Name : i.BaseName,
+                Names = i.Names,
                 Price = i.Price,
                 Cat = i.CategoryId,
                 CategoryId = i.CategoryDbId,

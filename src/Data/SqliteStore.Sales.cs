@@ -242,6 +242,8 @@ WHERE w.id NOT IN (
       // save fails.
       if (data.Menus != null)
         SetKvUnlocked("menu_groups", JsonSerializer.Serialize(data.Menus));
+      // The live-combo flags live only on the rows, so they are read before the rows are rebuilt.
+      var liveCombo = LoadLiveComboIds();
       using (var db = Open())
       using (var tx = db.BeginTransaction())
       {
@@ -320,7 +322,7 @@ WHERE w.id NOT IN (
           var synced = itemBefore.TryGetValue(id, out var ib)
               && ib.synced == 1 && ib.finger == finger ? 1 : 0;
           Exec(db,
-              "INSERT INTO menu_items (id, category_id, name, base_price, sort_order, is_active, names_json, captain_sync, item_code, loose_on, loose_unit, loose_price) VALUES ($id,$c,$n,$p,$s,$a,$names,$sync,$code,$lon,$lu,$lp)",
+              "INSERT INTO menu_items (id, category_id, name, base_price, sort_order, is_active, names_json, captain_sync, item_code, loose_on, loose_unit, loose_price, live_combo) VALUES ($id,$c,$n,$p,$s,$a,$names,$sync,$code,$lon,$lu,$lp,$lc)",
               ("$id", id),
               ("$c", cat),
               ("$n", Req(item.Name, "Item")),
@@ -332,7 +334,8 @@ WHERE w.id NOT IN (
               ("$code", item.Code),
               ("$lon", item.LooseOn != false ? 1 : 0),
               ("$lu", item.LooseOn ? LooseSale.Norm(item.LooseUnit) : ""),
-              ("$lp", item.LoosePrice));
+              ("$lp", item.LoosePrice),
+              ("$lc", liveCombo.Contains(id) ? 1 : 0));
           var vsort = 1;
           foreach (var v in item.Variants)
           {

@@ -24,8 +24,6 @@ public partial class MenuView : UserControl
     private bool _binding;
     /// <summary>The picker's first entry: every menu side by side, each row naming its menu.</summary>
     private static readonly MenuGroupDto AllMenus = new() { Name = "All menus" };
-    /// <summary>The one unnamed menu of an outlet that has no menu groups.</summary>
-    private static readonly MenuGroupDto OnlyMenu = new();
 
     public MenuView()
     {
@@ -38,9 +36,6 @@ public partial class MenuView : UserControl
 
     /// <summary>The menu group picked above the lists, or null for all of them.</summary>
     private MenuGroupDto? PickedMenu => MenuPick.SelectedItem is MenuGroupDto g && !ReferenceEquals(g, AllMenus) ? g : null;
-
-    /// <summary>The menu whose description language the picker sets: the picked group, or the only menu.</summary>
-    private MenuGroupDto? LangMenu => PosStore.Current.MenuGroups.Count == 0 ? OnlyMenu : PickedMenu;
 
     private static MenuCategory? CategoryOf(MenuItemModel item) => PosStore.Current.Categories
         .FirstOrDefault(c => c.Id != "all" && (c.Id == item.CategoryId || c.DbId != 0 && c.DbId == item.CategoryDbId));
@@ -79,7 +74,7 @@ public partial class MenuView : UserControl
     /// <summary>The description-language choices of the menu: automatic, or one of the languages it has text in.</summary>
     private void BindLangModes()
     {
-        var menu = LangMenu;
+        var menu = PickedMenu;
         LangModePick.IsEnabled = menu is not null;
         if (menu is null)
         {
@@ -129,7 +124,7 @@ public partial class MenuView : UserControl
 
     private async void LangMode_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (_binding || LangMenu is not { } menu || LangModePick.SelectedItem is not string mode) return;
+        if (_binding || PickedMenu is not { } menu || LangModePick.SelectedItem is not string mode) return;
         try { await PosStore.Current.SetMenuLangModeAsync(menu.Id, menu.Name, mode); }
         catch (Exception ex) { AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning); }
         BindItems();
@@ -178,8 +173,8 @@ public partial class MenuView : UserControl
         ItemLiveCombo.IsChecked = item.IsLiveCombo;
         _comboParts.Clear();
         foreach (var part in item.Combo) _comboParts.Add(new MenuComboPartDto { Id = part.Id, Qty = part.Qty, Name = part.Name });
-        // Parts are plain items: not the item itself and not another combo.
-        ComboPartPick.ItemsSource = PosStore.Current.Menu.Where(m => m.Id != item.Id && !m.IsCombo).ToList();
+        // Parts are plain items the store keeps in a combo: saved ones (positive ids), not the item itself and not another combo.
+        ComboPartPick.ItemsSource = PosStore.Current.Menu.Where(m => m.Id > 0 && m.Id != item.Id && !m.IsCombo).ToList();
         FavoriteBtn.Visibility = DeleteItemBtn.Visibility = SavedItemFields.Visibility = Visibility.Visible;
         EditorWarn.Visibility = Visibility.Collapsed;
     }

@@ -202,6 +202,26 @@ public class SqliteStoreTests
         Assert.Equal((false, "", 1200m), (Cashew().LooseOn, Cashew().LooseUnit, Cashew().LoosePrice));
     }
 
+    // The menu screen's later save rebuilds the rows from the menu, as PersistMenu writes it: an
+    // item's names in each language and its live-combo flag stay.
+    [Fact]
+    public void MenuItem_KeepsNamesAndLiveCombo_AcrossALaterSave()
+    {
+        MenuResponse Menu() => new()
+        {
+            Categories = { new MenuCategoryDto { Id = "grill", DbId = 9, Name = "Grill" } },
+            Items = { new MenuItemDto { Id = 713, Cat = "grill", CategoryId = 9, Name = "Hara Kabab", Price = 180m,
+                Names = new() { ["en"] = "Hara Kabab", ["hi"] = "हरा कबाब" } } },
+        };
+        Store.SaveMenu(Menu());
+        Store.SaveLiveCombo(713, true);
+
+        Store.SaveMenu(Menu());
+        var item = Store.LoadMenu().Items.Single(i => i.Id == 713);
+        Assert.Equal(("Hara Kabab", "हरा कबाब"), (item.Name, item.Names!["hi"]));
+        Assert.Contains(713, Store.LoadLiveComboIds());
+    }
+
     // What the start loads for the screens (PosStore.Initialize runs on the WPF dispatcher).
     [Fact]
     public void MenuAndFloor_SavedAndLoadedBack()
