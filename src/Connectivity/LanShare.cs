@@ -165,6 +165,9 @@ public static class LanShare
 
     private static long _seenRevision = -1;
 
+    /// <summary>Ids of the orders the admin holds: those an applied snapshot carried, and those adopted from its answers.</summary>
+    private static readonly HashSet<int> AdminOrderIds = new();
+
     private static async Task PullLoopAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
@@ -173,8 +176,10 @@ public static class LanShare
             {
                 if (!string.IsNullOrWhiteSpace(AdminHost))
                 {
+                    // Once a snapshot has been applied, this device's own orders reach the admin
+                    // before the next pull, so no snapshot overwrites one the admin has not accepted.
+                    if (_seenRevision != -1) await PushLocalOrdersAsync(AdminHost!, ct).ConfigureAwait(false);
                     await PullAsync(AdminHost!, ct).ConfigureAwait(false);
-                    await PushLocalOrdersAsync(AdminHost!, ct).ConfigureAwait(false);
                 }
             }
             catch { /* admin momentarily unreachable — keep the last snapshot and try again */ }
@@ -192,6 +197,7 @@ public static class LanShare
         var snap = JsonSerializer.Deserialize<LanSnapshotDto>(await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false), Json);
         if (snap is null || snap.Revision == _seenRevision) return;
         PosStore.Current.ApplyLanSnapshot(snap);
+        foreach (var o in snap.Orders) AdminOrderIds.Add(o.Id);
         _seenRevision = snap.Revision;
     }
 
@@ -204,8 +210,11 @@ public static class LanShare
     private static async Task PushLocalOrdersAsync(string admin, CancellationToken ct)
     {
         var code = Uri.EscapeDataString(PosStore.Current.ResolvedOutletCode());
-        foreach (var order in SqliteStore.Current.LoadLocalOnlyOrders())
+        var pending = new Queue<OrderDto>(SqliteStore.Current.LoadLocalOnlyOrders());
+        while (pending.TryDequeue(out var order))
         {
+            // The admin's orders stand under negative ids here too: they are not sent back.
+            if (AdminOrderIds.Contains(order.Id)) continue;
             var key = $"lan-order:{order.Id}:{order.OrderNo}";
             var body = JsonSerializer.Serialize(new
             {
@@ -237,9 +246,18 @@ public static class LanShare
             if (!res.IsSuccessStatusCode) continue;
             var accepted = JsonSerializer.Deserialize<OrderDto>(
                 await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false), Json);
-            // Only a cloud id (positive) is adopted: the admin's own local ids are negative.
-            if (accepted is not null && accepted.Id > 0)
-                SqliteStore.Current.AdoptCloudOrderId(order.Id, accepted);
+            if (accepted is null || accepted.Id == 0) continue;
+            // The admin's id may be that of another order of this device, not yet sent: that order
+            // moves to a new local id first, and goes to the admin in this same push.
+            if (accepted.Id < 0 && accepted.Id != order.Id && !AdminOrderIds.Contains(accepted.Id)
+                && SqliteStore.Current.LoadOrder(accepted.Id) is not null)
+            {
+                var moved = SqliteStore.Current.NextLocalId("orders");
+                SqliteStore.Current.AdoptCloudOrderId(accepted.Id, new OrderDto { Id = moved });
+                pending.Enqueue(SqliteStore.Current.LoadOrder(moved)!);
+            }
+            SqliteStore.Current.AdoptCloudOrderId(order.Id, accepted);
+            AdminOrderIds.Add(accepted.Id);
         }
     }
 }

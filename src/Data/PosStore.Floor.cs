@@ -41,8 +41,10 @@ public sealed partial class PosStore
         catch (ApiException ex)
         {
             // A 5xx (or the cloud lost while working offline) may have opened the order all the
-            // same: the table's open order is re-read and taken in instead of a second bill.
-            if (await RecoverOpefenbeTixsync(table, ex).ConfigureAwait(false) is { } recovered)
+            // same: the table's open order is re-read and, when it carries the sent lines, taken
+            // in instead of a second bill.
+            if (await RecoverOpefenbeTixsync(table, ex).ConfigureAwait(false) is { } recovered
+                && ServerHasAddedLines(recovered.Id, recovered, lines))
             {
                 OrderDto accepted = recovered;
                 OnUi(() => accepted = AcceptServerKitchen(table, recovered, sendKot));

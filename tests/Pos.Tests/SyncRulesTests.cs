@@ -82,6 +82,57 @@ public class SyncRulesTests
         finally { PosStore.Current.OnlineChannels.Accepting = true; }
     }
 
+    // LAN sharing from a client PC: the admin's orders that a snapshot carried are not sent back,
+    // each order this PC took reaches the admin once and takes the admin's id, even where that id
+    // is held here by another order not yet sent.
+    [Fact]
+    public async Task LanPush_SendsThisPcsOrdersOnce_UnderTheAdminsIds()
+    {
+        _ = Store;
+        OrderDto Order(int id, string item, string opened) => new()
+        {
+            Id = id, OrderNo = "L" + -id, Status = "running", TableNo = 902, OpenedAt = opened,
+            Items = { new OrderLineDto { ItemId = 1, Name = item, Qty = 1, Price = 20m } },
+        };
+        // The admin's own order: the snapshot carries it and the client holds it under the same id.
+        var adminOrder = Order(Store.NextLocalId("orders"), "Chai", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        Store.SaveOrder(adminOrder);
+        var lassi = Order(Store.NextLocalId("orders"), "Lassi", "2099-01-01 10:00:00");
+        Store.SaveOrder(lassi);
+        var soda = Order(Store.NextLocalId("orders"), "Soda", "2099-01-01 10:05:00");
+        Store.SaveOrder(soda);
+
+        // The admin's /lan routes: one order a key, under one below its lowest id, as ImportLanOrder does.
+        var adminIds = new List<int> { adminOrder.Id };
+        var byKey = new Dictionary<string, int>();
+        var posts = 0;
+        await using var admin = await LoopbackCloud.StartAsync(async ctx =>
+        {
+            if (ctx.Request.Method == "GET")
+            {
+                await ctx.Response.WriteAsJsonAsync(new LanSnapshotDto { Revision = 1, Code = "TST01", Orders = { adminOrder } });
+                return;
+            }
+            var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+            if (!body.Contains("\"table_no\":902")) { ctx.Response.StatusCode = 400; return; }
+            posts++;
+            var key = ctx.Request.Headers["Idempotency-Key"].ToString();
+            if (!byKey.TryGetValue(key, out var id)) adminIds.Add(byKey[key] = id = adminIds.Min() - 1);
+            await ctx.Response.WriteAsJsonAsync(new OrderDto { Id = id, OrderNo = "A" + -id, Status = "running" });
+        });
+        var host = admin.BaseUrl[..^"/api".Length];
+
+        await (Task)Private.Call(typeof(LanShare), null, "PullAsync", host, CancellationToken.None)!;
+        for (var round = 0; round < 3; round++)
+            await (Task)Private.Call(typeof(LanShare), null, "PushLocalOrdersAsync", host, CancellationToken.None)!;
+
+        Assert.Equal(2, posts);
+        var held = Store.LoadLocalOnlyOrders().Where(o => o.TableNo == 902).ToDictionary(o => o.Items[0].Name, o => o.Id);
+        Assert.Equal(3, held.Count);
+        Assert.Equal(adminOrder.Id, held["Chai"]);
+        Assert.Equal(byKey.Values.Order(), new[] { held["Lassi"], held["Soda"] }.Order());
+    }
+
     [Fact]
     public void MdnsAnnouncement_NamesTheServiceAndThePort()
     {
