@@ -165,20 +165,34 @@ public static class LanShare
 
     private static long _seenRevision = -1;
 
-    /// <summary>Ids of the orders the admin holds: those an applied snapshot carried, and those adopted from its answers.</summary>
+    /// <summary>Ids of the orders the admin holds: those an applied snapshot carried, and those adopted from its answers.
+    /// They are kept in the store under <c>lan_admin_orders</c>, so that they outlive a restart.</summary>
     private static readonly HashSet<int> AdminOrderIds = new();
+
+    /// <summary>At the start, the admin's order ids an earlier run kept, of those still held here as local-only orders.</summary>
+    private static void ReadAdminOrderIds()
+    {
+        var local = SqliteStore.Current.LoadLocalOnlyOrders().Select(o => o.Id).ToHashSet();
+        AdminOrderIds.Clear();
+        foreach (var id in (SqliteStore.Current.GetKv("lan_admin_orders") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+            if (int.TryParse(id, out var n) && local.Contains(n)) AdminOrderIds.Add(n);
+        KeepAdminOrderIds();
+    }
+
+    private static void KeepAdminOrderIds() => SqliteStore.Current.SetKv("lan_admin_orders", string.Join(",", AdminOrderIds));
 
     private static async Task PullLoopAsync(CancellationToken ct)
     {
+        ReadAdminOrderIds();
         while (!ct.IsCancellationRequested)
         {
             try
             {
                 if (!string.IsNullOrWhiteSpace(AdminHost))
                 {
-                    // Once a snapshot has been applied, this device's own orders reach the admin
-                    // before the next pull, so no snapshot overwrites one the admin has not accepted.
-                    if (_seenRevision != -1) await PushLocalOrdersAsync(AdminHost!, ct).ConfigureAwait(false);
+                    // Every round, the first one too, sends this device's own orders to the admin
+                    // before it pulls, so no snapshot overwrites one the admin has not accepted.
+                    await PushLocalOrdersAsync(AdminHost!, ct).ConfigureAwait(false);
                     await PullAsync(AdminHost!, ct).ConfigureAwait(false);
                 }
             }
@@ -198,6 +212,7 @@ public static class LanShare
         if (snap is null || snap.Revision == _seenRevision) return;
         PosStore.Current.ApplyLanSnapshot(snap);
         foreach (var o in snap.Orders) AdminOrderIds.Add(o.Id);
+        KeepAdminOrderIds();
         _seenRevision = snap.Revision;
     }
 
@@ -258,6 +273,7 @@ public static class LanShare
             }
             SqliteStore.Current.AdoptCloudOrderId(order.Id, accepted);
             AdminOrderIds.Add(accepted.Id);
+            KeepAdminOrderIds();
         }
     }
 }

@@ -84,7 +84,8 @@ public class SyncRulesTests
 
     // LAN sharing from a client PC: the admin's orders that a snapshot carried are not sent back,
     // each order this PC took reaches the admin once and takes the admin's id, even where that id
-    // is held here by another order not yet sent.
+    // is held here by another order not yet sent. After a start the admin's ids are read back from
+    // the store, and an order not sent before it reaches the admin before a pull can overwrite it.
     [Fact]
     public async Task LanPush_SendsThisPcsOrdersOnce_UnderTheAdminsIds()
     {
@@ -106,11 +107,12 @@ public class SyncRulesTests
         var adminIds = new List<int> { adminOrder.Id };
         var byKey = new Dictionary<string, int>();
         var posts = 0;
+        var snapshot = new LanSnapshotDto { Revision = 1, Code = "TST01", Orders = { adminOrder } };
         await using var admin = await LoopbackCloud.StartAsync(async ctx =>
         {
             if (ctx.Request.Method == "GET")
             {
-                await ctx.Response.WriteAsJsonAsync(new LanSnapshotDto { Revision = 1, Code = "TST01", Orders = { adminOrder } });
+                await ctx.Response.WriteAsJsonAsync(snapshot);
                 return;
             }
             var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
@@ -131,6 +133,28 @@ public class SyncRulesTests
         Assert.Equal(3, held.Count);
         Assert.Equal(adminOrder.Id, held["Chai"]);
         Assert.Equal(byKey.Values.Order(), new[] { held["Lassi"], held["Soda"] }.Order());
+
+        // The client took Tea and closed before sending it; the admin meanwhile took Masala under
+        // the same id, and its snapshot no longer carries the older orders. Then the client starts.
+        var tea = Order(Store.NextLocalId("orders"), "Tea", "2099-01-01 10:10:00");
+        Store.SaveOrder(tea);
+        var masala = Order(adminIds.Min() - 1, "Masala", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        Assert.Equal(tea.Id, masala.Id);
+        adminIds.Add(masala.Id);
+        snapshot = new LanSnapshotDto { Revision = 2, Code = "TST01", Orders = { masala } };
+        Private.Call(typeof(LanShare), null, "ReadAdminOrderIds");
+        for (var round = 0; round < 2; round++)
+        {
+            await (Task)Private.Call(typeof(LanShare), null, "PushLocalOrdersAsync", host, CancellationToken.None)!;
+            await (Task)Private.Call(typeof(LanShare), null, "PullAsync", host, CancellationToken.None)!;
+            Store.SaveOrderIfStronger(masala);                          // what ApplyLanSnapshot stores
+        }
+
+        Assert.Equal(3, posts);
+        held = Store.LoadLocalOnlyOrders().Where(o => o.TableNo == 902).ToDictionary(o => o.Items[0].Name, o => o.Id);
+        Assert.Equal(5, held.Count);
+        Assert.Equal(masala.Id, held["Masala"]);
+        Assert.Equal(adminIds.Min(), held["Tea"]);
     }
 
     [Fact]
