@@ -210,6 +210,12 @@ public static class LanShare
         if (!res.IsSuccessStatusCode) return;
         var snap = JsonSerializer.Deserialize<LanSnapshotDto>(await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false), Json);
         if (snap is null || snap.Revision == _seenRevision) return;
+        // An order of this device under an id the snapshot carries, that the admin has not accepted
+        // (its push was refused, or it was taken after this round's push), moves to a new local id
+        // first, and goes to the admin on the next push.
+        foreach (var o in snap.Orders)
+            if (o.Id < 0 && !AdminOrderIds.Contains(o.Id) && SqliteStore.Current.LoadOrder(o.Id) is not null)
+                SqliteStore.Current.AdoptCloudOrderId(o.Id, new OrderDto { Id = SqliteStore.Current.NextLocalId("orders") });
         PosStore.Current.ApplyLanSnapshot(snap);
         foreach (var o in snap.Orders) AdminOrderIds.Add(o.Id);
         KeepAdminOrderIds();

@@ -95,9 +95,12 @@ public class SyncRulesTests
             Id = id, OrderNo = "L" + -id, Status = "running", TableNo = 902, OpenedAt = opened,
             Items = { new OrderLineDto { ItemId = 1, Name = item, Qty = 1, Price = 20m } },
         };
-        // The admin's own order: the snapshot carries it and the client holds it under the same id.
+        // The admin's own order: the snapshot carries it and the client, which mirrored it in an
+        // earlier run, holds it under the same id.
         var adminOrder = Order(Store.NextLocalId("orders"), "Chai", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         Store.SaveOrder(adminOrder);
+        Store.SetKv("lan_admin_orders", adminOrder.Id.ToString());
+        Private.Call(typeof(LanShare), null, "ReadAdminOrderIds");
         var lassi = Order(Store.NextLocalId("orders"), "Lassi", "2099-01-01 10:00:00");
         Store.SaveOrder(lassi);
         var soda = Order(Store.NextLocalId("orders"), "Soda", "2099-01-01 10:05:00");
@@ -107,6 +110,7 @@ public class SyncRulesTests
         var adminIds = new List<int> { adminOrder.Id };
         var byKey = new Dictionary<string, int>();
         var posts = 0;
+        var refuseTea = false;
         var snapshot = new LanSnapshotDto { Revision = 1, Code = "TST01", Orders = { adminOrder } };
         await using var admin = await LoopbackCloud.StartAsync(async ctx =>
         {
@@ -117,6 +121,7 @@ public class SyncRulesTests
             }
             var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
             if (!body.Contains("\"table_no\":902")) { ctx.Response.StatusCode = 400; return; }
+            if (refuseTea && body.Contains("\"Tea\"")) { refuseTea = false; ctx.Response.StatusCode = 503; return; }
             posts++;
             var key = ctx.Request.Headers["Idempotency-Key"].ToString();
             if (!byKey.TryGetValue(key, out var id)) adminIds.Add(byKey[key] = id = adminIds.Min() - 1);
@@ -135,7 +140,8 @@ public class SyncRulesTests
         Assert.Equal(byKey.Values.Order(), new[] { held["Lassi"], held["Soda"] }.Order());
 
         // The client took Tea and closed before sending it; the admin meanwhile took Masala under
-        // the same id, and its snapshot no longer carries the older orders. Then the client starts.
+        // the same id, and its snapshot no longer carries the older orders. Then the client starts,
+        // and the admin refuses Tea's first push.
         var tea = Order(Store.NextLocalId("orders"), "Tea", "2099-01-01 10:10:00");
         Store.SaveOrder(tea);
         var masala = Order(adminIds.Min() - 1, "Masala", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -143,6 +149,7 @@ public class SyncRulesTests
         adminIds.Add(masala.Id);
         snapshot = new LanSnapshotDto { Revision = 2, Code = "TST01", Orders = { masala } };
         Private.Call(typeof(LanShare), null, "ReadAdminOrderIds");
+        refuseTea = true;
         for (var round = 0; round < 2; round++)
         {
             await (Task)Private.Call(typeof(LanShare), null, "PushLocalOrdersAsync", host, CancellationToken.None)!;
