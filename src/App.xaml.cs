@@ -368,6 +368,8 @@ public partial class App : Application
         {
             // Leaky close inspection never ends the app or its open users.
         }
+        // Swallowed so connectivity still stops if saving the store fails.
+        try { SqliteStore.Current.PersistRunningFile(); } catch { }
         try
         {
             LocalConnectivity.Stop();
