@@ -33,6 +33,8 @@ public sealed class MdnsAdvertiser : IDisposable
         try
         {
             _udp = new UdpClient(AddressFamily.InterNetwork);
+            _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _udp.Client.Bind(new IPEndPoint(IPAddress.Any, MdnsPort));
             _udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
             IsAdvertising = true;
             _ = Task.Run(() => LoopAsync(port, serverId, ct), ct);
