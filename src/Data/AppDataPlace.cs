@@ -105,7 +105,7 @@ public static class AppDataPlace
             throw new InvalidOperationException(Loc.T("data_place_outside"));
 
         var oldSource = Path.GetFullPath(SqliteStore.Current.DataDirectory);
-        if (Same(folder, oldSource))
+        if (Same(folder, oldSource) || Inside(oldSource, folder))
             throw new InvalidOperationException(Loc.T("data_place_same"));
 
         SqliteStore.Current.ReleaseForMove();

@@ -184,6 +184,20 @@ public class SqliteStoreTests
         Assert.NotNull(Store.LoadOrder(NewOrder(table: 11).Id));
     }
 
+    // Taking a file inside the current data folder as the new one would empty that folder, the
+    // new file with it, so it is refused before anything moves.
+    [Fact]
+    public void DataPlace_AdoptingAFileInsideTheDataFolderIsRefused()
+    {
+        var inner = Path.Combine(Store.DataDirectory, "shop", "TST01.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(inner)!);
+        File.Copy(Store.DatabasePath, inner, true);
+
+        Assert.Throws<InvalidOperationException>(() => AppDataPlace.Adopt(inner));
+        Assert.True(File.Exists(inner));
+        Assert.NotNull(Store.LoadOrder(NewOrder(table: 12).Id));
+    }
+
     // The menu screen's loose sale: the unit is kept in its canonical form; switching it off
     // clears the unit and keeps the price.
     [Fact]
