@@ -61,6 +61,9 @@ namespace evvoVik.Data
                 Bill = V("Bill"),
                 Party = party,
                 Tax = V("Tax"),
+                Cgst = V("Cgst"),
+                Sgst = V("Sgst"),
+                Igst = V("Igst"),
                 Item = V("Item"),
                 Qty = V("Qty"),
                 Unit = V("Unit"),
@@ -167,9 +170,11 @@ namespace evvoVik.Data
         private static decimal Num(Dictionary<string, string> values, string key)
         {
             values.TryGetValue(key, out var s);
-            // The current culture is tried first so a locally typed "1.234,5" reads as the user
-            // meant; the invariant parse is the fallback for values stored with a dot separator.
-            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out var n)) return n;
+            // A plain invariant number with a dot decimal and no group separators is tried first, so
+            // stored values read correctly; the current culture then reads a locally typed "1.234,5"
+            // as the user meant, and the full invariant parse is the last fallback.
+            if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n)) return n;
+            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out n)) return n;
             if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out n)) return n;
             // Blank, missing or unparsable fields count as zero, so a half-filled row still gets a
             // computed field instead of failing.
