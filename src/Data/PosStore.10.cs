@@ -506,7 +506,7 @@ public sealed partial class PosStore
         if (disc > sub) disc = sub;
         var cart = order.Items.Select(line =>
             new CartLine { Name = line.Name ?? "", Price = line.Price, Qty = line.Qty });
-        return BillRates.TaxOn ? 0m : BillRates.Rate(cart, sub - disc);
+        return BillRates.TaxOn ? BillRates.Rate(cart, sub - disc) : 0m;
     }
 
     /// <summary>Mark an open bill printed without a device printout.</summary>

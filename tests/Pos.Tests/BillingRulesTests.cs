@@ -31,8 +31,13 @@ public class BillingRulesTests
         Assert.Equal(2.5m, BillRates.Amount(new[] { Line("Tea", 100m, 1) }, 50m).Added);
         Assert.Equal(0m, BillRates.Amount(lines, 0m).Shown);
 
+        // An open bill saved without its own rate takes the outlet's while tax is on, and none while it is off.
+        var open = new OrderDto { Items = { new OrderLineDto { Name = "Tea", Price = 100m, Qty = 1 } } };
+        Assert.Equal(5m, (decimal)Private.Call(typeof(PosStore), null, "OpenBillTaxPct", open)!);
+
         BillRates.SaveTax(false, 5m);
         Assert.Equal(0m, BillRates.Amount(lines, 232m).Shown);
+        Assert.Equal(0m, (decimal)Private.Call(typeof(PosStore), null, "OpenBillTaxPct", open)!);
         Store.SetKv("menu_item_meta", "");
 
         Assert.Equal(new[] { new GstHalf("CGST 2.5%", 0.03m), new GstHalf("SGST 2.5%", 0.02m) }, BillRates.Halves(5m, 0.05m));
