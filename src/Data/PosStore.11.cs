@@ -361,6 +361,7 @@ public sealed partial class PosStore
         var line = order.Items.FirstOrDefault(item => item.Id == lineId)
                    ?? throw new InvalidOperationException("Item not found on this order.");
         order.Items.Remove(line);
+        ConsumeMenuStock(new[] { line }, "Void " + order.OrderNo, true);
         Recalc(order);
         SqliteStore.Current.SaveOrder(order);
 
