@@ -28,7 +28,7 @@ public sealed partial class PosStore
         if (dest.Status is TableStatus.Hold or TableStatus.Running || dest.OrderId is > 0)
             throw new InvalidOperationException("That table is not empty.");
         var destOrder = SqliteStore.Current.LoadOpenOrder(dest.Id, dest.Number);
-        if (destOrder is not null && destOrder.Status is "running" or "printed" or "pending")
+        if (destOrder is not null && destOrder.Status is "running" or "printed" or "pending" or "hold")
             throw new InvalidOperationException("That table is not empty.");
 
         // A linked order id takes precedence. Without one, the open order is looked up by table id
