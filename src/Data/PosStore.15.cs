@@ -29,14 +29,14 @@ namespace evvoVik.Data
             // creates a new category.
             MenuCategory? existing = id > 0 ? Categories.FirstOrDefault(c => c.Id != "all" && c.DbId == id) : null;
             if (existing is null && name.Length == 0) throw new InvalidOperationException("Category name is required.");
-            MenuGroupDto? selectedMenu = menuId > 0 ? MenuGroups.FirstOrDefault(m => m.Id == menuId) : null;
+            MenuGroupDto? selectedMenu = menuId != 0 ? MenuGroups.FirstOrDefault(m => m.Id == menuId) : null;
             var menuName = selectedMenu?.Name ?? ReadString(payload, "menu_name") ?? existing?.MenuName ?? "";
             var langMode = selectedMenu?.LangMode ?? existing?.LangMode ?? "auto";
             if (existing is null)
             {
                 // When menus exist, a new category must belong to one of them. With no menus,
                 // categories may be created unassigned.
-                if (menuId < 1 && MenuGroups.Count > 0) throw new InvalidOperationException("Select a menu first");
+                if (menuId == 0 && MenuGroups.Count > 0) throw new InvalidOperationException("Select a menu first");
                 id = SqliteStore.Current.NextLocalId("menu_categories");
                 existing = new MenuCategory { Id = "cat" + id, DbId = id, Name = name, Names = names, MenuId = menuId, MenuName = menuName, LangMode = langMode, KotPrinterId = ReadInt(payload, "kot_printer_id") };
                 Categories.Add(existing);
@@ -49,9 +49,10 @@ namespace evvoVik.Data
                 // payload updates translations without touching the name.
                 if (name.Length > 0) { existing.Name = name; existing.Names = names ?? existing.Names; }
                 else if (names is not null) existing.Names = names;
-                // The menu's language mode is adopted only when a positive menu_id is given.
-                // Naming a menu that does not exist clears the category's menu name.
-                if (menuId > 0) { existing.MenuId = menuId; existing.MenuName = menuName; existing.LangMode = langMode; }
+                // The menu's language mode is adopted only when a menu_id is given; a menu made
+                // here has a negative one. Naming a menu that does not exist clears the
+                // category's menu name.
+                if (menuId != 0) { existing.MenuId = menuId; existing.MenuName = menuName; existing.LangMode = langMode; }
                 existing.RefreshLang();
             }
             // The printer is updated only when the key is present, so omitting it keeps the
@@ -342,10 +343,16 @@ namespace evvoVik.Data
             // the new workspace.
             LocalConnectivity.PauseForLogout();
             ClearMemoryCollections();
-            SqliteStore.Current.OpenDataFile(path);
-            LocalConnectivity.ResumeAfterLogin();
-            ReloadWorkspace(false);
-            PosAccess.Load();
+            try
+            {
+                SqliteStore.Current.OpenDataFile(path);
+            }
+            finally
+            {
+                LocalConnectivity.ResumeAfterLogin();
+                ReloadWorkspace(false);
+                PosAccess.Load();
+            }
         }
 
         /// <summary>Self-healing: if the remembered data file vanished, fall back to a recovered one.</summary>
@@ -386,10 +393,16 @@ namespace evvoVik.Data
         {
             LocalConnectivity.PauseForLogout();
             ClearMemoryCollections();
-            SqliteStore.Current.CopyLiveDatabaseTo(folder);
-            LocalConnectivity.ResumeAfterLogin();
-            ReloadWorkspace(false);
-            PosAccess.Load();
+            try
+            {
+                SqliteStore.Current.CopyLiveDatabaseTo(folder);
+            }
+            finally
+            {
+                LocalConnectivity.ResumeAfterLogin();
+                ReloadWorkspace(false);
+                PosAccess.Load();
+            }
         }
 
         /// <summary>Explicit silent re-login: validate owner email/password and force a server data pull.</summary>
