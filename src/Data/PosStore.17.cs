@@ -22,7 +22,7 @@ public sealed partial class PosStore
             SqliteStore.Current.SetToken(ApiClient.Current.Token);
             SetOnline(true);
             // replaceFromCloud reconciles the cloud and local queues before downloads.
-            if (replaceFromCloud && !PrivateMode)
+            if (replaceFromCloud && !PrivateMode && !LocalOnly)
             {
                 SqliteStore.Current.ReviveDeadLetterOutbox();
                 await DrainOutboxAsync().ConfigureAwait(false);
