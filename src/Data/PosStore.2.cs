@@ -394,7 +394,7 @@ public sealed partial class PosStore
             for (var i = Menu.Count - 1; i >= 0; i--)
             {
                 var row = Menu[i];
-                if (row.CategoryDbId == cat.DbId || row.CategoryId == cat.Id)
+                if ((cat.DbId != 0 && row.CategoryDbId == cat.DbId) || row.CategoryId == cat.Id)
                     Menu.RemoveAt(i);
             }
             Categories.Remove(cat);
@@ -593,7 +593,7 @@ public sealed partial class PosStore
                 // The local move happens only after the cloud accepts it, so a thrown call falls
                 // through to apply it once in the offline path.
                 SqliteStore.Current.MoveStock(item.Id, type, qty, note);
-                ApplyStock(SqliteStore.Current.LoadStock());
+                OnUi(() => ApplyStock(SqliteStore.Current.LoadStock()));
                 return;
             }
         }
@@ -601,7 +601,7 @@ public sealed partial class PosStore
 
         SqliteStore.Current.MoveStock(item.Id, type, qty, note);
         Enqueue("POST", $"/stock/{item.Id}/move", body);
-        ApplyStock(SqliteStore.Current.LoadStock());
+        OnUi(() => ApplyStock(SqliteStore.Current.LoadStock()));
     }
 
     /// <summary>Deletes every staff member after another id with the same name + role.</summary>
