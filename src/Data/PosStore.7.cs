@@ -371,7 +371,7 @@ public sealed partial class PosStore
             // A line is matched by server id first, and by product only when either side has no
             // id. A product match can pick the first of several equal lines.
             var old = previous.Items.FirstOrDefault(p => p.Id != 0 && line.Id != 0 && p.Id == line.Id)
-                ?? previous.Items.FirstOrDefault(p => SameProduct(p, line));
+                ?? previous.Items.FirstOrDefault(p => (p.Id == 0 || line.Id == 0) && SameProduct(p, line));
             if (old is null)
             {
                 if (string.IsNullOrWhiteSpace(line.KitchenStatus)) line.KitchenStatus = "held";
