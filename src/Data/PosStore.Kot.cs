@@ -276,7 +276,10 @@ public sealed partial class PosStore
         {
             var updated = SqliteStore.Current.LoadOrder(id);
             if (updated != null)
-                evvoVik.Connectivity.RelayClient.Current.PublishEvent("order.items", new { id = updated.Id, status = updated.Status, order = updated });
+            {
+                try { evvoVik.Connectivity.RelayClient.Current.PublishEvent("order.items", new { id = updated.Id, status = updated.Status, order = updated }); }
+                catch { /* low value — ignore */ }
+            }
         }
 
         try { evvoVik.Connectivity.RelayClient.Current.PublishEvent("tables.updated", LocalTables()); }
