@@ -127,11 +127,15 @@ namespace evvoVik.Data
             // Sent-line records for removed lines are forgotten only after the print above
             // returns; if printing throws, they stay and the same removals are detected again on
             // the next attempt.
+            var changedLines = printLines.Where(line => saved.Items.Contains(line)).ToList();
             SqliteStore.Current.ForgetKotSent(
                 saved.Id,
                 removedLines.Select(line => line.Id)
                     .Concat(removedOrphans.Select(row => row.ServerLineId))
+                    .Concat(changedLines.Select(line => line.Id))
                     .ToList());
+            if (changedLines.Count > 0)
+                SqliteStore.Current.RememberKotSent(saved.Id, changedLines);
             var refreshed = SqliteStore.Current.LoadOrder(saved.Id) ?? saved;
             var queuedSave = false;
             // After printing, kitchen-held lines that appeared on the ticket are marked queued so
@@ -233,9 +237,13 @@ namespace evvoVik.Data
                 var copy = CopyLine(line);
                 if (string.IsNullOrWhiteSpace(copy.Name)) copy.Name = "Item";
                 // When the quantity went down, the old sent quantity is kept as PreviousQty so one
-                // line shows the change instead of a void and re-add pair.
+                // line shows the change instead of a void and re-add pair; its new quantity is
+                // recorded as sent below.
                 if (line.Id != 0 && sentById.TryGetValue(line.Id, out var oldRow) && oldRow.Qty > copy.Qty)
+                {
                     copy.PreviousQty = oldRow.Qty;
+                    queuedUpdatePairLines.Add(line);
+                }
                 // Lines added in this edit print as new with id 0 and are recorded as sent after
                 // printing.
                 if (line.Id == 0 || !survivingIds.Contains(line.Id))
@@ -419,7 +427,13 @@ namespace evvoVik.Data
             // the order has no ticket numbers.
             var ticketNo = ticketNumbers.LastOrDefault();
             string printed = "";
-            OnUi(() => printed = PrintKotByCategory(order, lines, ticketNo));
+            Exception? failed = null;
+            OnUi(() =>
+            {
+                try { printed = PrintKotByCategory(order, lines, ticketNo); }
+                catch (Exception ex) { failed = ex; }
+            });
+            if (failed != null) throw failed;
             if (!string.IsNullOrWhiteSpace(printed))
                 AppNotify.Printed(order, true);
             // Returns "printed" when the print returned no printer name, otherwise the printer
