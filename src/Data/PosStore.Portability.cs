@@ -157,6 +157,7 @@ public sealed partial class PosStore
         // The previous code is read before anything changes so a failed connect can put the old
         // outlet back.
         var previous = ResolvedOutletCode();
+        var previousOutletId = AppSettings.OutletId;
         var switching = !string.IsNullOrWhiteSpace(previous)
             && !string.Equals(previous, code, StringComparison.OrdinalIgnoreCase);
         var remembered = SqliteStore.Current.RememberedDataFile();
@@ -205,6 +206,11 @@ public sealed partial class PosStore
             RestorePreviousRestaurant(previous);
             if (!string.IsNullOrWhiteSpace(previous))
                 SqliteStore.Current.RestoreRememberedFile(remembered, previous);
+            if (switching)
+            {
+                AppSettings.OutletId = previousOutletId;
+                ReloadWorkspace(seedIfEmpty: false);
+            }
             // Connectivity is resumed only when some outlet is still claimed after rollback.
             if (SqliteStore.Current.HasClaimedRestaurant)
                 evvoVik.Connectivity.LocalConnectivity.ResumeAfterLogin();
