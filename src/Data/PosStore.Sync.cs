@@ -628,9 +628,9 @@ public sealed partial class PosStore
 
     private static bool ShouldRetryClientError(OutboxRow row, ApiException ex)
     {
-        // Order creates and updates to an order id keep retrying on client errors with no cap;
-        // other rows get up to seven attempts before dead-lettering.
-        if (IsOrdersCreate(row.Path) || TryOrderPathId(row.Path, out _))
+        // Order creates and updates to an order id keep retrying on client errors other than
+        // 400/422 with no cap; other rows get up to seven attempts before dead-lettering.
+        if ((IsOrdersCreate(row.Path) || TryOrderPathId(row.Path, out _)) && ex.Status != 400 && ex.Status != 422)
             return true;
         return row.AttemptCount < 7;
     }

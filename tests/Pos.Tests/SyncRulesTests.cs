@@ -49,15 +49,19 @@ public class SyncRulesTests
     }
 
     [Fact]
-    public void ClientErrors_RetryOrderRowsAlways_OtherRowsUpToSevenAttempts()
+    public void ClientErrors_RetryOrderRowsAlways_OtherRowsAndRejectedOrdersUpToSevenAttempts()
     {
-        bool Retry(string path, int attempts) => (bool)Private.Call(typeof(PosStore), null, "ShouldRetryClientError",
-            new OutboxRow { Method = "POST", Path = path, AttemptCount = attempts }, new ApiException("bad", 422))!;
+        bool Retry(string path, int attempts, int status) => (bool)Private.Call(typeof(PosStore), null, "ShouldRetryClientError",
+            new OutboxRow { Method = "POST", Path = path, AttemptCount = attempts }, new ApiException("bad", status))!;
 
-        Assert.True(Retry("/orders", 50));
-        Assert.True(Retry("/orders/12/pay", 50));
-        Assert.True(Retry("/menu/items/4", 6));
-        Assert.False(Retry("/menu/items/4", 7));
+        Assert.True(Retry("/orders", 50, 403));
+        Assert.True(Retry("/orders/12/pay", 50, 403));
+        Assert.True(Retry("/menu/items/4", 6, 422));
+        Assert.False(Retry("/menu/items/4", 7, 422));
+        // An order the cloud rejects as invalid is dead-lettered too, so it cannot block the queue.
+        Assert.True(Retry("/orders", 6, 422));
+        Assert.False(Retry("/orders", 7, 422));
+        Assert.False(Retry("/orders/12/pay", 7, 400));
     }
 
     [Fact]
