@@ -275,8 +275,7 @@ public sealed partial class PosStore
                     // ends as running whatever the save kept.
                     res.Order.Status = "running";
                     SqliteStore.Current.SetOrderStatus(res.Order.Id, "running");
-                    ApplyOrder(table, res.Order);
-                    PersistTables();
+                    OnUi(() => { ApplyOrder(table, res.Order); PersistTables(); });
                     RelayClient.Current.PublishEvent("order.items", new { res.Order.Id, status = res.Order.Status, order = res.Order });
                     return res.Order;
                 }
@@ -291,8 +290,7 @@ public sealed partial class PosStore
         SqliteStore.Current.SaveOrderAndEnqueue(r, "POST", $"/orders/{table.OrderId}/reopen", JsonSerializer.Serialize(new { }, Json), key);
         r.Status = "running";
         SqliteStore.Current.SetOrderStatus(r.Id, "running");
-        ApplyOrder(table, r);
-        PersistTables();
+        OnUi(() => { ApplyOrder(table, r); PersistTables(); });
         var opened = SqliteStore.Current.LoadOrder(r.Id) ?? r;
         RelayClient.Current.PublishEvent("order.items", new { opened.Id, status = opened.Status, order = opened });
         // The in-memory order is returned while the reloaded copy is what gets published.
@@ -418,12 +416,7 @@ public sealed partial class PosStore
     public async Task CancelAsync(FloorTable table)
     {
         if (table.OrderId is null or 0) return;
-        // Stock drawn for the sale is returned before the order is cancelled by either path.
-        RestoreSaleStock(table.OrderId!.Value);
         var cancelled = SqliteStore.Current.LoadOrder(table.OrderId!.Value);
-        // Pending transitions of this order are dropped before it is cancelled, so no later
-        // add/print/pay replays against a cancelled bill.
-        SqliteStore.Current.DropPendingOrderReplay(table.OrderId!.Value, cancelled?.OrderNo);
         try
         {
             if (ServerOrders && table.OrderId is > 0)
@@ -431,22 +424,27 @@ public sealed partial class PosStore
                 await AuthBridge.EnsureAsync().ConfigureAwait(false);
                 var cloudId = table.OrderId!.Value;
                 await OrdersBridge.CancelAsync(cloudId).ConfigureAwait(false);
+                // Stock drawn for the sale is returned before the order is cancelled by either path.
+                RestoreSaleStock(cloudId);
+                // Pending transitions of this order are dropped before it is cancelled, so no later
+                // add/print/pay replays against a cancelled bill.
+                SqliteStore.Current.DropPendingOrderReplay(cloudId, cancelled?.OrderNo);
                 // After the server cancel, the local order and any other open order on the table
                 // are closed as cancelled.
                 SqliteStore.Current.CancelOrder(cloudId);
                 SqliteStore.Current.SettleOpenOrdersOnTable(table.Id, table.Number, "cancelled");
-                ClearOrder(table);
-                PersistTables();
+                OnUi(() => { ClearOrder(table); PersistTables(); });
                 PublishCancelled(cloudId);
                 return;
             }
         }
         catch (ApiException ex) { NoteCloudFailure(ex); if (!WorkingOffline) throw; }
         var oid = table.OrderId!.Value;
+        RestoreSaleStock(oid);
+        SqliteStore.Current.DropPendingOrderReplay(oid, cancelled?.OrderNo);
         var key = Guid.NewGuid().ToString("N");
         SqliteStore.Current.CancelOrderAndEnqueue(oid, $"/orders/{oid}/cancel", JsonSerializer.Serialize(new { }, Json), key);
-        ClearOrder(table);
-        PersistTables();
+        OnUi(() => { ClearOrder(table); PersistTables(); });
         PublishCancelled(oid);
     }
 
@@ -493,7 +491,7 @@ public sealed partial class PosStore
                 return;
             }
         }
-        catch (ApiException) { /* fall through to the queue */ }
+        catch (ApiException ex) when (ex.Status is <= 0 or >= 500) { /* fall through to the queue */ }
         Enqueue("PATCH", $"/menu/items/{item.Id}", body);
         PersistMenu();
     }
