@@ -267,7 +267,7 @@ public static class ServiceMode
         }
         order.DeliveryCharge = charge;
         PutOnPayable(order);
-        if (order.Status is not "paid" and not "printed" and not "cancelled")
+        if (order.Total < 0m)
         {
             order.Total = 0m;
         }
@@ -359,7 +359,7 @@ public static class ServiceMode
         }
         // Settings show and store a culture invariant decimal, then try the
         // local decimal format for imported or manual values.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
         {
             return value;
         }

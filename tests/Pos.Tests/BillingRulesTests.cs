@@ -64,6 +64,17 @@ public class BillingRulesTests
         var order = new OrderDto { Type = "delivery", TaxPct = 5m, TaxAmt = 50m, Total = 550m };
         ServiceMode.ClearPrintedTax(order);
         Assert.Equal((-1m, 0m, 500m), (order.TaxPct, order.TaxAmt, order.Total));
+
+        // A saved open delivery order takes the copied charge and keeps its total.
+        var saved = new OrderDto
+        {
+            Id = Store.NextLocalId("orders"), OrderNo = Store.NextOrderNo(), Status = "running", Type = "delivery",
+            OpenedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Subtotal = 100m, Total = 100m,
+            Items = { new OrderLineDto { ItemId = 11, Name = "Tea", Qty = 5, Price = 20m } },
+        };
+        Store.SaveOrder(saved);
+        ServiceMode.CopyCharge(saved, 30m);
+        Assert.Equal((30m, 100m), (Store.LoadOrder(saved.Id)!.DeliveryCharge, Store.LoadOrder(saved.Id)!.Total));
         ServiceMode.Save("delivery", 0m, 0m, taxOn: true);
     }
 
