@@ -31,7 +31,7 @@ public sealed partial class SqliteStore {
       }
       var dto = new OrderDto {
         Id = reader.GetInt32(0),
-        OrderNo = reader.GetString(1),
+        OrderNo = reader.IsDBNull(1) ? "" : reader.GetString(1),
         TableId = reader.IsDBNull(2) ? null : reader.GetInt32(2),
         TableNo = reader.IsDBNull(3) ? null : reader.GetInt32(3),
         Status = reader.GetString(4),
