@@ -425,7 +425,7 @@ WHERE 1 = 1";
         // A non-empty captain code matches on code alone. The lowered, trimmed name is used only
         // for orders with a blank captain_code, so a coded order never matches by waiter name.
         return "(" + pc + " <> '' AND TRIM(IFNULL(o.captain_code,'')) = " + pc + ")"
-            + " OR (TRIM(IFNULL(o.captain_code,'')) = ''"
+            + " OR (" + pn + " <> '' AND TRIM(IFNULL(o.captain_code,'')) = ''"
             + " AND LOWER(TRIM(IFNULL(o.waiter_name,''))) = " + pn + ")";
     }
 
