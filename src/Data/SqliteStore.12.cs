@@ -428,7 +428,7 @@ WHERE o.status = 'paid'
         using var cmd = db.CreateCommand();
         cmd.CommandText = """
 SELECT DISTINCT ticket_no FROM kot_tickets
-WHERE order_id = $o
+WHERE ($o <> 0 AND order_id = $o)
    OR ($no <> '' AND order_id IN (SELECT id FROM orders WHERE order_no = $no))
 ORDER BY ticket_no
 """;
