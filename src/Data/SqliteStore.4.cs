@@ -310,58 +310,68 @@ WHERE id = $id", ("$id", orderId));
                         }
                     }
 
-                    Exec(c, "DELETE FROM kot_printers");
-                    var sort = 1;
-                    foreach (var row in list)
+                    Exec(c, "BEGIN");
+                    try
                     {
-                        var printerName = (row.PrinterName ?? "").Trim();
-                        // Find returns a default tuple when nothing matches, so PrinterName is
-                        // null there and the ?? turns it into "".
-                        var savedPrinter = prev.Find(o => o.Id == row.Id).PrinterName ?? "";
-                        if (string.IsNullOrWhiteSpace(savedPrinter))
-                            savedPrinter = prev.Find(o => o.Name.Equals(row.Name.Trim(), StringComparison.OrdinalIgnoreCase)).PrinterName ?? "";
-                        if (!string.IsNullOrWhiteSpace(savedPrinter))
-                            printerName = savedPrinter;
-                        // An incoming id of 0 or less takes the running position as its id. For
-                        // example, the third accepted row gets id 3.
-                        var id = row.Id > 0 ? row.Id : sort;
-                        Exec(c,
-                            @"INSERT INTO kot_printers (id, name, printer_name, sort_order)
-VALUES ($id, $n, $p, $s)",
-                            ("$id", id),
-                            ("$n", row.Name.Trim()),
-                            ("$p", printerName),
-                            ("$s", row.SortOrder > 0 ? row.SortOrder : sort));
-                        // The incoming objects are updated in place, so the caller sees the ids
-                        // and printer names that were stored.
-                        row.Id = id;
-                        row.PrinterName = printerName;
-                        sort++;
-                    }
-
-                    // A previous row that matches nothing by id or by name is re-inserted with its
-                    // old id, after the incoming rows.
-                    foreach (var old in prev)
-                    {
-                        var match = list.Find(r => r.Id == old.Id)
-                                    ?? list.Find(r => r.Name.Equals(old.Name, StringComparison.OrdinalIgnoreCase));
-                        if (match == null)
+                        Exec(c, "DELETE FROM kot_printers");
+                        var sort = 1;
+                        foreach (var row in list)
                         {
+                            var printerName = (row.PrinterName ?? "").Trim();
+                            // Find returns a default tuple when nothing matches, so PrinterName is
+                            // null there and the ?? turns it into "".
+                            var savedPrinter = prev.Find(o => o.Id == row.Id).PrinterName ?? "";
+                            if (string.IsNullOrWhiteSpace(savedPrinter))
+                                savedPrinter = prev.Find(o => o.Name.Equals(row.Name.Trim(), StringComparison.OrdinalIgnoreCase)).PrinterName ?? "";
+                            if (!string.IsNullOrWhiteSpace(savedPrinter))
+                                printerName = savedPrinter;
+                            // An incoming id of 0 or less takes the running position as its id. For
+                            // example, the third accepted row gets id 3.
+                            var id = row.Id > 0 ? row.Id : sort;
                             Exec(c,
                                 @"INSERT INTO kot_printers (id, name, printer_name, sort_order)
 VALUES ($id, $n, $p, $s)",
-                                ("$id", old.Id),
-                                ("$n", old.Name),
-                                ("$p", old.PrinterName ?? ""),
-                                ("$s", sort++));
-                            continue;
+                                ("$id", id),
+                                ("$n", row.Name.Trim()),
+                                ("$p", printerName),
+                                ("$s", row.SortOrder > 0 ? row.SortOrder : sort));
+                            // The incoming objects are updated in place, so the caller sees the ids
+                            // and printer names that were stored.
+                            row.Id = id;
+                            row.PrinterName = printerName;
+                            sort++;
                         }
 
-                        var newId = match.Id;
-                        // The row kept its id, so its category links are still valid.
-                        if (newId == old.Id) continue;
-                        Exec(c, "UPDATE menu_categories SET kot_printer_id = $n WHERE kot_printer_id = $o",
-                            ("$n", newId), ("$o", old.Id));
+                        // A previous row that matches nothing by id or by name is re-inserted with its
+                        // old id, after the incoming rows.
+                        foreach (var old in prev)
+                        {
+                            var match = list.Find(r => r.Id == old.Id)
+                                        ?? list.Find(r => r.Name.Equals(old.Name, StringComparison.OrdinalIgnoreCase));
+                            if (match == null)
+                            {
+                                Exec(c,
+                                    @"INSERT INTO kot_printers (id, name, printer_name, sort_order)
+VALUES ($id, $n, $p, $s)",
+                                    ("$id", old.Id),
+                                    ("$n", old.Name),
+                                    ("$p", old.PrinterName ?? ""),
+                                    ("$s", sort++));
+                                continue;
+                            }
+
+                            var newId = match.Id;
+                            // The row kept its id, so its category links are still valid.
+                            if (newId == old.Id) continue;
+                            Exec(c, "UPDATE menu_categories SET kot_printer_id = $n WHERE kot_printer_id = $o",
+                                ("$n", newId), ("$o", old.Id));
+                        }
+                        Exec(c, "COMMIT");
+                    }
+                    catch
+                    {
+                        Exec(c, "ROLLBACK");
+                        throw;
                     }
                 }
             }

@@ -90,6 +90,12 @@ public class SqliteStoreTests
         var acked = Store.AckKotDispatch(queued.Id);
         Assert.Equal(order.Id, acked?.OrderId);
         Assert.DoesNotContain(Store.ListQueuedKot(), k => k.Id == queued.Id);
+
+        // A printer list that cannot be stored leaves the kitchen printers as they were.
+        Store.ReplaceKotPrinters(new[] { new KotPrinterDto { Id = 1, Name = "Kitchen" }, new KotPrinterDto { Id = 2, Name = "Bar" } });
+        Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => Store.ReplaceKotPrinters(new[]
+            { new KotPrinterDto { Name = "Tandoor" }, new KotPrinterDto { Id = 1, Name = "Kitchen" } }));
+        Assert.Equal(new[] { "Kitchen", "Bar" }, Store.LoadKotPrinters().Select(p => p.Name));
     }
 
     [Fact]
