@@ -341,6 +341,7 @@ WHERE client_id = $c AND status IN ('cancelled', 'canceled')
                 command.Parameters.AddWithValue("$u", now);
                 command.Parameters.AddWithValue("$c", cid);
                 changed = command.ExecuteNonQuery();
+                id = 0;
             }
             if (changed == 0) throw new InvalidOperationException("Waiting guest not found.");
             var targetId = id;
