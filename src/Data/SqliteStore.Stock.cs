@@ -145,8 +145,8 @@ public sealed partial class SqliteStore
 
     public void DeleteStock(int id)
     {
-        // Ids below 1 are ignored, so rows with desktop negative ids are not deactivated here.
-        if (id < 1) return;
+        // An id of zero means "no id" and is ignored. Desktop negative ids are deactivated too.
+        if (id == 0) return;
         lock (_gate)
         {
             using var db = Open();
