@@ -460,6 +460,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value", ("$v", code));
             foreach (var existing in Directory.EnumerateFiles(folder, code + "*.db"))
             {
                 if (string.Equals(existing, full, StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(Path.GetFullPath(existing), Path.GetFullPath(_path), StringComparison.OrdinalIgnoreCase)) continue;
                 try { File.Delete(existing); }
                 catch (IOException) { }
             }

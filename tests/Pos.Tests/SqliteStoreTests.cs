@@ -187,7 +187,14 @@ public class SqliteStoreTests
         Store.OpenDataFile(backup.Path);
         Assert.NotNull(Store.LoadOrder(order.Id));
         Assert.Null(Store.LoadOrder(later.Id));
-        Assert.NotNull(Store.LoadOrder(NewOrder(table: 11).Id));
+        var kept = NewOrder(table: 11);
+        Assert.NotNull(Store.LoadOrder(kept.Id));
+
+        // A backup file chosen in the folder of the live file leaves the live file alone.
+        var live = Store.DatabasePath;
+        Store.WriteChosenRestaurantBackup(Path.Combine(Path.GetDirectoryName(live)!, "TST01-copy.db"));
+        Assert.True(File.Exists(live));
+        Assert.NotNull(Store.LoadOrder(kept.Id));
     }
 
     // Taking a file inside the current data folder as the new one would empty that folder, the
