@@ -26,6 +26,10 @@ public static class LanRelaySession
 
     private static readonly ConcurrentDictionary<Guid, Peer> Peers = new();
 
+    // The largest message a device may send: the same bound Kestrel puts on an HTTP request body,
+    // so the relay refuses nothing that the HTTP side would take.
+    private const long MaxMessageBytes = 30_000_000;
+
     public static void Broadcast(object payload)
     {
         foreach (var peer in Peers.Values)
@@ -51,6 +55,11 @@ public static class LanRelaySession
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         try { await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).ConfigureAwait(false); } catch { /* ignore */ }
+                        return;
+                    }
+                    if (ms.Length + result.Count > MaxMessageBytes)
+                    {
+                        try { await socket.CloseAsync(WebSocketCloseStatus.MessageTooBig, "too big", CancellationToken.None).ConfigureAwait(false); } catch { /* ignore */ }
                         return;
                     }
                     ms.Write(buffer, 0, result.Count);
