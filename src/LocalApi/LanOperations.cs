@@ -93,7 +93,7 @@ public static class LanOperations
                 PosStore.Current.DeleteBrowserMenuGroup(TryReadInt(payload, "id") ?? 0)),
             "menu.import" => Ok(requestId,
                 PosStore.Current.ApplyBrowserMenuImport(payload)),
-            "employees.save" => Ok(requestId, SaveEmployee(payload, TryReadInt(payload, "id") ?? 0)),
+            "employees.save" => Ok(requestId, OwnerSaveEmployee(payload, deviceId)),
             "online.enabled" => Ok(requestId,
                 PosStore.Current.ApplyOnlineEnabled(payload)),
             "waitlist.list" => Ok(requestId, PosStore.Current.LocalWaitlist()),
@@ -115,6 +115,13 @@ public static class LanOperations
         if (!SqliteStore.Current.DeviceIsOwner(deviceId))
             throw new UnauthorizedAccessException("Only the owner can open this data.");
         return SqliteStore.Current.OwnerBooks(Text(payload, "from"), Text(payload, "to"), Text(payload, "ledger"));
+    }
+
+    static object OwnerSaveEmployee(JsonElement? payload, string? deviceId)
+    {
+        if (!SqliteStore.Current.DeviceIsOwner(deviceId))
+            throw new UnauthorizedAccessException("Only the owner can change staff.");
+        return SaveEmployee(payload, TryReadInt(payload, "id") ?? 0);
     }
 
     static object OwnerData(JsonElement? payload, string? deviceId)

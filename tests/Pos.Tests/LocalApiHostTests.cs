@@ -64,6 +64,11 @@ public class LocalApiHostTests : IAsyncLifetime
         Assert.True(tables.GetProperty("data").TryGetProperty("sections", out _));
         var menu = JsonSerializer.SerializeToElement(LanOperations.Dispatch("menu.list", null, null, "r2", pair.DeviceId));
         Assert.True(menu.GetProperty("data").TryGetProperty("items", out _));
+
+        // Staff are the owner's: a waiter's phone changes none.
+        var staff = JsonSerializer.SerializeToElement(new { name = "Ravi", role = "captain", pin = "4321" });
+        Assert.Throws<UnauthorizedAccessException>(() => LanOperations.Dispatch("employees.save", staff, null, "r3", pair.DeviceId));
+        Assert.DoesNotContain(store.LoadEmployees(), e => e.Name == "Ravi");
     }
 
     // A paired device on /relay sends the HTTP side's snake_case envelope, and hears every event
@@ -79,6 +84,14 @@ public class LocalApiHostTests : IAsyncLifetime
         socket.Options.SetRequestHeader("X-Device-Token", pair.Token);
         await socket.ConnectAsync(new Uri(_base.Replace("http://", "ws://").Replace("/api/v1", "/relay")), CancellationToken.None);
         Assert.Equal("hello", (await RelayClientTests.ReceiveAsync(socket)).GetProperty("type").GetString());
+
+        var staff = new HttpRequestMessage(HttpMethod.Post, _base + "/employees")
+        {
+            Content = new StringContent("""{"payload":{"name":"Meena","role":"captain"}}""", Encoding.UTF8, "application/json"),
+        };
+        staff.Headers.Add("X-Device-Token", pair.Token);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _http.SendAsync(staff)).StatusCode);
+        Assert.DoesNotContain(store.LoadEmployees(), e => e.Name == "Meena");
 
         var request = """{"type":"request","operation":"tables.list","request_id":"r-9","device_id":"tab-1"}""";
         await socket.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, CancellationToken.None);
