@@ -497,7 +497,7 @@ public static class PrintService
         var boxGroup = new TableRowGroup();
         box.RowGroups.Add(boxGroup);
         AddTotalRow(boxGroup, Loc.T("subtotal"), Money(order.Subtotal), muted, ink);
-        if (order.BillRoundOff > 1m)
+        if (order.BillRoundOff > 0m)
             AddTotalRow(boxGroup, Loc.T("discount"), "−" + Money(order.BillRoundOff), muted, ink);
         if (order.DiscountAmt > 0)
         {
@@ -1421,7 +1421,7 @@ public static class PrintService
         AddThermalCell(grid, ThCellText(items.Sum(line => line.Qty).ToString(), sz, FontWeights.SemiBold, TextAlignment.Center), row, 1, pad, header: false);
         // Subtotal shares row 0 with the total quantity and uses columns 2–3 (not wide).
         AddThermalMoney(grid, Loc.T("subtotal"), Money(order.Subtotal), row, sz, FontWeights.Normal, pad);
-        if (order.BillRoundOff > 1m)
+        if (order.BillRoundOff > 0m)
             AddThermalMoney(grid, Loc.T("discount"), "-" + Money(order.BillRoundOff), NextThermalRow(grid, ref row), sz, FontWeights.Normal, pad, wide: true);
         if (order.DiscountAmt > 0)
         {
