@@ -663,7 +663,7 @@ public static class BillSlip
         // them easily.
         rows.Add((Loc.T("item"), Loc.T("qty"), "", true, 12, FontWeights.SemiBold));
         foreach (var line in lines)
-            rows.Add((line.Name, line.Amount, line.Note, false, 14, FontWeights.Normal));
+            rows.Add((line.Name, line.Qty, line.Note, false, 14, FontWeights.Normal));
         return KotGrid(rows, 52);
     }
 
