@@ -637,7 +637,7 @@ namespace evvoVik.Views
                 }).ToList(),
                 Subtotal = Money(subtotal),
                 Discount = disc > 0m ? "−" + Money(disc) : null,
-                RoundOffDiscount = roundOff > 1m ? "−" + Money(roundOff) : null,
+                RoundOffDiscount = roundOff > 0m ? "−" + Money(roundOff) : null,
                 TaxLabel = "", Tax = null,
                 CgstLabel = halves.Count > 0 ? halves[0].Label : "",
                 Cgst = halves.Count > 0 ? Money(halves[0].Amount) : "",
