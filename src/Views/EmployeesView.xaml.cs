@@ -432,10 +432,18 @@ namespace evvoVik.Views
             {
                 return;
             }
-            // The model is flipped before the await, so the row and counts show the new state even
-            // if the update throws.
+            // The model is flipped before the await, so the row and counts show the new state at
+            // once; a failed update flips it back.
             e2.Active = !e2.Active;
-            await PosStore.Current.UpdateEmployeeAsync(e2);
+            try
+            {
+                await PosStore.Current.UpdateEmployeeAsync(e2);
+            }
+            catch (Exception ex)
+            {
+                e2.Active = !e2.Active;
+                AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             Filter();
         }
 
@@ -728,6 +736,10 @@ namespace evvoVik.Views
             DlgHost.Visibility = Visibility.Collapsed;
             _editing = null;
             Refresh();
+            }
+            catch (Exception ex)
+            {
+                AppAlert.Show(ex.Message, "Evvovik", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
