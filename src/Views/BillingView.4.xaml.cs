@@ -477,10 +477,11 @@ namespace evvoVik.Views
                 return false;
             }
 
-            // The currency sign and spaces are stripped. The current culture is tried first, then
-            // the invariant culture, so "1,234.50" parses either way.
+            // The currency sign and spaces are stripped. The current culture is tried first without
+            // group separators, then the invariant culture, so "1,234.50" and "500.50" parse
+            // either way.
             var clean = text.Trim().Replace("₹", "").Replace(" ", "");
-            if (decimal.TryParse(clean, System.Globalization.NumberStyles.Number,
+            if (decimal.TryParse(clean, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.CurrentCulture, out value))
             {
                 return true;

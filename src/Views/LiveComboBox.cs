@@ -377,7 +377,7 @@ internal static class LiveComboBox {
         string s = (text ?? "").Trim().Replace("₹", "");
         // The current culture is tried first, so a local decimal comma wins. Text that fails there
         // is parsed again as invariant, which accepts "12.50" on a comma locale.
-        return decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+        return decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
                || decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
     }
 

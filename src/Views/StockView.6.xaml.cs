@@ -264,9 +264,10 @@ public partial class StockView : UserControl
     private static string NormUnit(string text)
         => Units.FirstOrDefault(unit => unit.Equals(text.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "";
 
-    // Culture first ("1,234.50" in en-IN), then invariant "1234.50" whatever the OS.
+    // Culture first without group separators ("1234,50" on a comma machine), then invariant
+    // "1,234.50" whatever the OS.
     private static bool TryMoney(string text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+        decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
         || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 
     // BOOK page: one displayed row per saved bill. Entries sharing a bill number are grouped
