@@ -70,10 +70,16 @@ namespace evvoVik.Views
         }
 
         private void DiscountEditorCancel_Click(object sender, RoutedEventArgs e)
-            => DiscountEditor.Visibility = Visibility.Collapsed;
+        {
+            DiscountEditor.Visibility = Visibility.Collapsed;
+            RefreshDiscounts();
+        }
 
         private void DiscountEditorDim_MouseDown(object sender, MouseButtonEventArgs e)
-            => DiscountEditor.Visibility = Visibility.Collapsed;
+        {
+            DiscountEditor.Visibility = Visibility.Collapsed;
+            RefreshDiscounts();
+        }
 
         // Stops a click inside the sheet from reaching the dimmer behind.
         private void DiscountEditorSheet_MouseDown(object sender, MouseButtonEventArgs e)
