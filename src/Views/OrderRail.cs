@@ -78,5 +78,7 @@ internal static class OrderRail
         };
         // Detaching on unload stops the static event from holding unloaded views alive.
         lifetime.Unloaded += (_, _) => OrderPanelState.Changed -= OnStateChanged;
+        // Changes skipped while hidden are caught up when the view becomes visible again.
+        lifetime.IsVisibleChanged += (_, _) => { if (lifetime.IsLoaded && lifetime.IsVisible) Apply(false); };
     }
 }
