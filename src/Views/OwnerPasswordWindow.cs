@@ -97,6 +97,8 @@ public static class OwnerPasswordWindow
             {
                 save.IsEnabled = false;
                 var ok = await PosStore.Current.ConfirmOwnerPasswordAsync(_box.Password);
+                if (!IsVisible)
+                    return;
                 save.IsEnabled = true;
                 if (ok)
                     DialogResult = true;
