@@ -85,7 +85,7 @@ namespace evvoVik.Views
             {
                 // A draft held for local editing must not be overwritten by the server copy.
                 if (_orderEdit && PosStore.Current.LocalOnly) { /* local edit draft stays local */ }
-                else if (!IsParcel && !IsPickupZone() && !_openAsPickup && !_openAsDelivery)
+                else if (!IsParcel && !IsPickupZone() && !_openAsPickup && !_openAsDelivery && !_freshOrder)
                 {
                     var order = await PosStore.Current.LoadOpefenbeTixsync(_table);
                     // The stamp check keeps a quiet refresh from wiping the cart when nothing
