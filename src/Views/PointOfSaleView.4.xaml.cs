@@ -352,10 +352,12 @@ public partial class PointOfSaleView : UserControl
         if (string.IsNullOrWhiteSpace(text)) return false;
         // The currency sign and spaces are stripped, so pasted "₹ 500" parses.
         var t = text.Trim().Replace("₹", "").Replace(" ", "");
-        // The current culture is tried first and invariant second, so "500.50" parses even where a
-        // comma is the decimal separator.
-        return decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            || decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        // The current culture is tried first only when its decimal separator appears in the text,
+        // so "500.50" parses even where a comma is the decimal separator.
+        var culture = t.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
+            ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
+        return decimal.TryParse(t, NumberStyles.Number, culture, out value)
+            || decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
     }
 
     // Shortfall between the bill and the amount the customer handed over, written off
@@ -471,7 +473,7 @@ public partial class PointOfSaleView : UserControl
             }).ToList(),
             Subtotal = Money(subtotal),
             Discount = discount > 0 ? "−" + Money(discount) : null,
-            RoundOffDiscount = roundOff > 1 ? "−" + Money(roundOff) : null,
+            RoundOffDiscount = roundOff > 0 ? "−" + Money(roundOff) : null,
             TaxLabel = "",      // the two halves carry the tax lines on the bill,
             Tax = null,         // exactly as the customer is charged them
             CgstLabel = halves.Count > 0 ? halves[0].Label : "",
