@@ -130,6 +130,10 @@ public partial class PointOfSaleView : UserControl
                 if (_openAsDelivery && CashOnDeliveryBox?.IsChecked == true)
                 {
                     PosStore.Current.RefreshOpenOrders();
+                    if (editOrderId != 0 && editRoundTotal > 0m)
+                    {
+                        PosStore.Current.CutSavedRoundOff(editOrderId, editRoundTotal);
+                    }
                     BeginFreshDelivery();
                     return;
                 }
