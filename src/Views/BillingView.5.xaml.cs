@@ -187,11 +187,12 @@ public partial class BillingView : Wpf
         if (string.IsNullOrWhiteSpace(name) ||
             !decimal.TryParse(EditPriceBox.Text, out var price) || price < 0) return;
 
+        var oldName = _editItem.ShownName;
         _editItem.Name = name;
         _editItem.Price = price;
-        // Cart lines pick up the new name only. Their price stays what was charged when they were
-        // added.
-        foreach (var line in _cart.Where(c => c.ItemId == _editItem.Id))
+        // Cart lines that still carry the plain item name pick up the new name only; composed
+        // captions stay. Their price stays what was charged when they were added.
+        foreach (var line in _cart.Where(c => c.ItemId == _editItem.Id && c.Name == oldName))
             line.Name = name;
         await PosStore.Current.UpdateItemAsync(_editItem);
 

@@ -160,10 +160,12 @@ public partial class PointOfSaleView : UserControl
         // price of zero is allowed.
         if (!decimal.TryParse(EditPriceBox.Text, out var price) || price < 0) return;
 
+        var oldName = _editItem.ShownName;
         _editItem.Name = name;
         _editItem.Price = price;
-        // Only names are pushed to existing cart lines. Their prices stay as they were charged.
-        foreach (var line in _cart.Where(c => c.ItemId == _editItem.Id)) line.Name = name;
+        // Only names are pushed to existing cart lines that still carry the plain item name;
+        // composed captions stay. Their prices stay as they were charged.
+        foreach (var line in _cart.Where(c => c.ItemId == _editItem.Id && c.Name == oldName)) line.Name = name;
 
         // The model and cart are updated before the awaited store write, so the screen refreshes
         // after it completes.
