@@ -286,8 +286,8 @@ public partial class ReportsView
             FontWeight = FontWeights.Bold,
             Margin = new Thickness(0, 0, 0, 4)
         });
-        if (ReportDate.Visibility == Visibility.Visible && !string.IsNullOrWhiteSpace(ReportDate.Text))
-            doc.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(ReportDate.Text))
+        if (!string.IsNullOrWhiteSpace(SalesDate.Text))
+            doc.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(SalesDate.Text))
             {
                 FontSize = 12,
                 Foreground = System.Windows.Media.Brushes.Gray,
