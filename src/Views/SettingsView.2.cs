@@ -415,8 +415,9 @@ public partial class SettingsView : UserControl
         text = (text ?? "").Trim();
         // The current culture is tried first, then invariant, so "72,5" and "72.5" both parse on a
         // comma-decimal machine.
-        return double.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out mm)
-            || double.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out mm);
+        const NumberStyles style = NumberStyles.Number & ~NumberStyles.AllowThousands;
+        return double.TryParse(text, style, CultureInfo.CurrentCulture, out mm)
+            || double.TryParse(text.Replace(',', '.'), style, CultureInfo.InvariantCulture, out mm);
     }
 
     private void PaintRollSummary()
