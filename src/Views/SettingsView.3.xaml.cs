@@ -478,7 +478,7 @@ public partial class SettingsView : UserControl
         // Invariant culture is tried first so "12.5" reads the same on any machine; the current
         // culture is the fallback for local separators. Negative values are rejected in both
         // cases.
-        if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+        if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             return value >= 0;
         if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
             return value >= 0;
