@@ -46,8 +46,8 @@ namespace evvoVik.Views
             Child.RenderTransformOrigin = new Point(0, 0);
 
             // Give the child the unscaled viewport, then measure.
-            var availW = Finite(available.Width, 0);
-            var availH = Finite(available.Height, 0);
+            var availW = available.Width;
+            var availH = available.Height;
             // Dividing by the scale gives the child more room, so it fills the window once shrunk:
             // at 0.8 a 1000-wide window gives a 1250-wide layout.
             var childAvail = new Size(availW / s, availH / s);
