@@ -166,11 +166,14 @@ public static class SplitPayDialog
             // Strips the rupee sign and spaces so pasted amounts like "₹ 1 200" still parse.
             var s = (box.Text ?? "").Trim().Replace("₹", "").Replace(" ", "");
             if (s.Length == 0) return 0;
-            // The current culture is tried first; invariant culture is the fallback so "12.50"
-            // parses even where the comma is the decimal separator.
-            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out var d))
+            // The current culture is tried first without group separators; invariant culture comes
+            // next so "12.50" parses even where the comma is the decimal separator or the dot groups
+            // digits; grouped current-culture text is tried last.
+            if (decimal.TryParse(s, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var d))
                 return decimal.Round(Math.Max(0, d), 2);
             if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
+                return decimal.Round(Math.Max(0, d), 2);
+            if (decimal.TryParse(s, NumberStyles.Number, CultureInfo.CurrentCulture, out d))
                 return decimal.Round(Math.Max(0, d), 2);
             // Unparseable text counts as 0 instead of blocking the dialog.
             return 0;
