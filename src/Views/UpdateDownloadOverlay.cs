@@ -138,8 +138,11 @@ public sealed class UpdateDownloadOverlay : Window
             Left = p.X;
             Top = p.Y;
             // At least 1 so a collapsed owner never gives a zero size.
-            Width = Math.Max(1, owner.ActualWidth);
-            Height = Math.Max(1, owner.ActualHeight);
+            var client = VisualTreeHelper.GetChildrenCount(owner) > 0
+                ? VisualTreeHelper.GetChild(owner, 0) as FrameworkElement
+                : null;
+            Width = Math.Max(1, client?.ActualWidth ?? owner.ActualWidth);
+            Height = Math.Max(1, client?.ActualHeight ?? owner.ActualHeight);
         }
         catch { }
     }
