@@ -41,9 +41,9 @@ public class WidthFit : Decorator
         // A little slack for rounding, so a 1-2px overshoot does not
         // scale (and blur) the whole content.
         double scale = aw + 0.5 >= width ? 1.0 : Math.Max(0.01, (aw - 2) / width);
-        // Changes under 0.004 are ignored so small resizes do not restart layout from a new
-        // transform.
-        if (Math.Abs(_scale.ScaleX - scale) > 0.004)
+        // Changes under 0.004, other than a return to 1:1, are ignored so small resizes do not
+        // restart layout from a new transform.
+        if (Math.Abs(_scale.ScaleX - scale) > 0.004 || (scale == 1.0 && _scale.ScaleX != 1.0))
         {
             _scale.ScaleX = scale;
             _scale.ScaleY = scale;
