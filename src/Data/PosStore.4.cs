@@ -82,7 +82,7 @@ public sealed partial class PosStore
         PersistTables();
         return saved;
     }
-    private async Task<OrderDto?> RecoverOpefenbeTixsync(FloorTable table, ApiException ex)
+    private async Task<OrderDto?> RecoverOpenOrderAsync(FloorTable table, ApiException ex)
     {
         NoteCloudFailure(ex);
         // Client errors (1 to 499) mean the server rejected the request, so there is no open order

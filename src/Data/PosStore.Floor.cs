@@ -43,7 +43,7 @@ public sealed partial class PosStore
             // A 5xx (or the cloud lost while working offline) may have opened the order all the
             // same: the table's open order is re-read and, when it carries the sent lines, taken
             // in instead of a second bill.
-            if (await RecoverOpefenbeTixsync(table, ex).ConfigureAwait(false) is { } recovered
+            if (await RecoverOpenOrderAsync(table, ex).ConfigureAwait(false) is { } recovered
                 && ServerHasAddedLines(recovered.Id, recovered, lines))
             {
                 OrderDto accepted = recovered;
@@ -89,7 +89,7 @@ public sealed partial class PosStore
     /// The table's open order: the cloud's copy is taken in first when bills live there, then the
     /// local store answers.
     /// </summary>
-    public async Task<OrderDto?> LoadOpefenbeTixsync(FloorTable table)
+    public async Task<OrderDto?> LoadOpenOrderAsync(FloorTable table)
     {
         if (ServerOrders && (table.Id > 0 || table.Number > 0))
         {

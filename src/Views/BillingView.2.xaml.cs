@@ -104,7 +104,7 @@ public partial class BillingView : UserControl
                 // Parcels and Pickup slots are not reloaded remotely. A table repaints only when
                 // the fetched order's stamp differs from the one last applied.
                 if (!IsParcel && !IsPickupZone() &&
-                    await PosStore.Current.LoadOpefenbeTixsync(_table) is { } order &&
+                    await PosStore.Current.LoadOpenOrderAsync(_table) is { } order &&
                     OrderStamp(order) != _orderStamp)
                 {
                     await Dispatcher.InvokeAsync(() =>

@@ -87,7 +87,7 @@ namespace evvoVik.Views
                 if (_orderEdit && PosStore.Current.LocalOnly) { /* local edit draft stays local */ }
                 else if (!IsParcel && !IsPickupZone() && !_openAsPickup && !_openAsDelivery && !_freshOrder)
                 {
-                    var order = await PosStore.Current.LoadOpefenbeTixsync(_table);
+                    var order = await PosStore.Current.LoadOpenOrderAsync(_table);
                     // The stamp check keeps a quiet refresh from wiping the cart when nothing
                     // changed. Only a real difference in totals, lines or kitchen state re-applies
                     // the order.
