@@ -15,7 +15,7 @@ namespace evvoVik.Views
 
         public static readonly DependencyProperty ScaleProperty =
             DependencyProperty.Register(nameof(Scale), typeof(double), typeof(ShellScale),
-                new FrameworkPropertyMetadata((double)1,
+                new FrameworkPropertyMetadata(1.0,
                     FrameworkPropertyMetadataOptions.AffectsMeasure));
 
         public double Scale
@@ -45,13 +45,10 @@ namespace evvoVik.Views
             Child.RenderTransform = _scale;
             Child.RenderTransformOrigin = new Point(0, 0);
 
-            // Give the child the unscaled viewport, then measure.
-            var availW = available.Width;
-            var availH = available.Height;
-            // Dividing by the scale gives the child more room, so it fills the window once shrunk:
-            // at 0.8 a 1000-wide window gives a 1250-wide layout.
-            var childAvail = new Size(availW / s, availH / s);
-            Child.Measure(childAvail);
+            // Give the child the unscaled viewport, then measure. Dividing by the scale gives the
+            // child more room, so it fills the window once shrunk: at 0.8 a 1000-wide window gives
+            // a 1250-wide layout.
+            Child.Measure(new Size(available.Width / s, available.Height / s));
 
             // Claims the whole available size when it is finite; on an infinite or zero side it
             // reports the child's scaled desired size instead.
