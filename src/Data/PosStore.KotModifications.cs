@@ -132,8 +132,9 @@ namespace evvoVik.Data
                 saved.Id,
                 removedLines.Select(line => line.Id)
                     .Concat(removedOrphans.Select(row => row.ServerLineId))
-                    .Concat(changedLines.Select(line => line.Id))
                     .ToList());
+            // Printed new and changed lines are recorded with what the kitchen now holds; the
+            // upsert replaces an older record of the same line.
             if (changedLines.Count > 0)
                 SqliteStore.Current.RememberKotSent(saved.Id, changedLines);
             var refreshed = SqliteStore.Current.LoadOrder(saved.Id) ?? saved;
