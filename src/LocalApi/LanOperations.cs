@@ -119,9 +119,15 @@ public static class LanOperations
 
     static object OwnerSaveEmployee(JsonElement? payload, string? deviceId)
     {
+        RequireStaffOwner(deviceId);
+        return SaveEmployee(payload, TryReadInt(payload, "id") ?? 0);
+    }
+
+    /// <summary>Staff, with their logins, are changed from the owner's device only.</summary>
+    public static void RequireStaffOwner(string? deviceId)
+    {
         if (!SqliteStore.Current.DeviceIsOwner(deviceId))
             throw new UnauthorizedAccessException("Only the owner can change staff.");
-        return SaveEmployee(payload, TryReadInt(payload, "id") ?? 0);
     }
 
     static object OwnerData(JsonElement? payload, string? deviceId)

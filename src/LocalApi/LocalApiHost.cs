@@ -270,8 +270,7 @@ namespace evvoVik.LocalApi
 
             app.MapPost("/api/v1/employees", (HttpRequest req) => AuthAsync(req, async () =>
             {
-                if (!SqliteStore.Current.DeviceIsOwner(req.HttpContext.Items["device_id"] as string))
-                    throw new UnauthorizedAccessException("Only the owner can change staff.");
+                LanOperations.RequireStaffOwner(req.HttpContext.Items["device_id"] as string);
                 var env = await ReadEnvelope(req).ConfigureAwait(false);
                 return LanOperations.Ok(env.RequestId ?? ReqId(req), LanOperations.SaveEmployee(env.Payload, 0));
             }));
@@ -279,15 +278,13 @@ namespace evvoVik.LocalApi
             app.MapDelete("/api/v1/employees/{id:int}", (int id, HttpRequest req) =>
                 Auth(req, () =>
                 {
-                    if (!SqliteStore.Current.DeviceIsOwner(req.HttpContext.Items["device_id"] as string))
-                        throw new UnauthorizedAccessException("Only the owner can change staff.");
+                    LanOperations.RequireStaffOwner(req.HttpContext.Items["device_id"] as string);
                     return LanOperations.Ok(ReqId(req), LanOperations.DeleteEmployee(id));
                 }));
 
             app.MapPatch("/api/v1/employees/{id:int}", (int id, HttpRequest req) => AuthAsync(req, async () =>
             {
-                if (!SqliteStore.Current.DeviceIsOwner(req.HttpContext.Items["device_id"] as string))
-                    throw new UnauthorizedAccessException("Only the owner can change staff.");
+                LanOperations.RequireStaffOwner(req.HttpContext.Items["device_id"] as string);
                 var env = await ReadEnvelope(req).ConfigureAwait(false);
                 return LanOperations.Ok(env.RequestId ?? ReqId(req), LanOperations.SaveEmployee(env.Payload, id));
             }));
