@@ -170,6 +170,11 @@ public sealed partial class PosStore
             && SqliteStore.Current.LoadOrder(cancelledId) is { } cancelled)
             return cancelled;
         var order = SqliteStore.Current.LoadOrder(orderId) ?? throw new InvalidOperationException(Loc.T("no_open_save"));
+        // Cancelling a cancelled order returns it unchanged; a paid order cannot be cancelled.
+        if (order.Status == "cancelled")
+            return order;
+        if (order.Status == "paid")
+            throw new InvalidOperationException(Loc.T("no_open_save"));
         // The deleted bill is recorded before stock is restored and the cancel is queued. It is
         // labelled by order number, or by "Bill" and the id when there is none.
         SqliteStore.Current.KeepOwnerData("deleted", "Orders", string.IsNullOrWhiteSpace(order.OrderNo) ? "Bill " + order.Id : order.OrderNo,

@@ -115,6 +115,23 @@ public class SqliteStoreTests
         Assert.Equal((130m, 0m, 0m), Store.SplitPaymentAmounts(split.Id));
     }
 
+    // Cancelling reaches only an open bill: a cancelled one comes back as it is, and a paid one is
+    // refused, with no cancel queued for either.
+    [Fact]
+    public void Cancel_LeavesASettledOrderAsItIs()
+    {
+        var cancelled = NewOrder(table: 8);
+        Store.CancelOrderAndEnqueue(cancelled.Id, $"/orders/{cancelled.Id}/cancel", "{}", Guid.NewGuid().ToString("N"));
+        var queued = Store.PeekOutbox().Count;
+        Assert.Equal("cancelled", PosStore.Current.CancelLocalOrder(cancelled.Id).Status);
+
+        var paid = NewOrder(table: 9);
+        Store.AddPayment(paid.Id, "cash", 130m);
+        Assert.Throws<InvalidOperationException>(() => PosStore.Current.CancelLocalOrder(paid.Id));
+        Assert.Equal("paid", Store.LoadOrder(paid.Id)!.Status);
+        Assert.Equal(queued, Store.PeekOutbox().Count);
+    }
+
     [Fact]
     public void WaitlistEntry_AddedOnceAndSeated()
     {
