@@ -584,7 +584,7 @@ ON CONFLICT(device_id) DO UPDATE SET
             throw new InvalidOperationException(Loc.T("staff_login_need"));
         }
 
-        string storedHash = HashSecret("staff:" + username.ToLowerInvariant() + "\n" + password);
+        string secret = "staff:" + username.ToLowerInvariant() + "\n" + password;
         string deviceId = string.IsNullOrWhiteSpace(requestedId)
             ? "waiter_" + Guid.NewGuid().ToString("N")[..8]
             : requestedId.Trim();
@@ -606,7 +606,7 @@ LIMIT 1
 """;
             cmd.Parameters.AddWithValue("$u", username);
             using var r = cmd.ExecuteReader();
-            if (!r.Read() || !string.Equals(r.GetString(3), storedHash, StringComparison.Ordinal))
+            if (!r.Read() || !SecretMatches(r.GetString(3), secret))
             {
                 throw new InvalidOperationException(Loc.T("staff_login_bad"));
             }

@@ -505,7 +505,7 @@ ON CONFLICT(key) DO UPDATE SET value = excluded.value", ("$k", key));
             // An empty stored value never matches, so a missing PIN can't be satisfied by empty
             // input. Only the digits of the input are hashed, with a "pin:" prefix, the same way
             // SetStartPin stores them.
-            return stored.Length > 0 && stored == HashSecret("pin:" + Digits(pin));
+            return stored.Length > 0 && SecretMatches(stored, "pin:" + Digits(pin));
         }
 
         public void SetStartPin(string pin)

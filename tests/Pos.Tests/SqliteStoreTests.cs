@@ -132,6 +132,32 @@ public class SqliteStoreTests
         Assert.Equal(queued, Store.PeekOutbox().Count);
     }
 
+    // An operator signs in with the password and unlocks with the PIN. The stored hashes are
+    // salted (the same password saved twice stores two texts), and an unsalted SHA-256 hash kept
+    // from before still matches.
+    [Fact]
+    public void Operator_SignsInWithPasswordAndLockPin()
+    {
+        var rights = new Dictionary<string, string> { ["orders"] = "both" };
+        Store.SaveOperator("Front desk", "desk1", "s3cret", "1234", false, rights, rights, true);
+        Assert.Equal(("desk1", "TST01", true), Store.MatchOperator("DESK1", "s3cret"));
+        Assert.Null(Store.MatchOperator("desk1", "s3cret!"));
+        Assert.True(Store.CheckOperatorPin("desk1", "1234"));
+        Assert.False(Store.CheckOperatorPin("desk1", "1235"));
+
+        var first = Store.GetOperator("desk1").PasswordHash;
+        Store.SaveOperator("Front desk", "desk1", "s3cret", "", false, rights, rights, false);
+        Assert.NotEqual(first, Store.GetOperator("desk1").PasswordHash);
+        Assert.NotNull(Store.MatchOperator("desk1", "s3cret"));
+
+        Store.SetKv("owner_pass_hash", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes("owner-login\nold-pass"))));
+        Assert.True(Store.OwnerPasswordMatches("old-pass"));
+        Store.RememberOwnerPassword("new-pass");
+        Assert.True(Store.OwnerPasswordMatches("new-pass"));
+        Assert.False(Store.OwnerPasswordMatches("old-pass"));
+    }
+
     [Fact]
     public void WaitlistEntry_AddedOnceAndSeated()
     {
