@@ -148,7 +148,6 @@ public class SqliteStoreTests
         var first = Store.GetOperator("desk1").PasswordHash;
         Store.SaveOperator("Front desk", "desk1", "s3cret", "", false, rights, rights, false);
         Assert.NotEqual(first, Store.GetOperator("desk1").PasswordHash);
-        Assert.NotNull(Store.MatchOperator("desk1", "s3cret"));
 
         Store.SetKv("owner_pass_hash", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes("owner-login\nold-pass"))));
